@@ -1,0 +1,14 @@
+using VALRELIO.Runtime.Core.XmlSerialization;
+using VALRELIO.Runtime.Metadata.Model;
+using VALRELIO.Runtime.Metadata.Model.BizComponent;
+
+namespace VALRELIO.Studio.Metadata.Model.Mapping
+{
+    public class BizEntityObjectPathMapping : IBizCompObjectPathMapping
+    {
+        public string CalcBizCompObjectPath(IBizComponentInfo bizComp, IRootMetadataObject refMetadata, string refMetadataObjectPath)
+        {
+            return "/";
+        }
+    }
+}
