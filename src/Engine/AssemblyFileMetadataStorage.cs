@@ -6,7 +6,6 @@ using System.Reflection;
 using VALRELIO.Runtime.Metadata.Engine.Serialization;
 using VALRELIO.Runtime.Metadata.Engine.Storages;
 using VALRELIO.Runtime.Metadata.Model;
-using VALRELIO.Runtime.Metadata.Util;
 using VALRELIO.Studio.Metadata.Utils;
 
 namespace VALRELIO.Studio.Metadata.Engine

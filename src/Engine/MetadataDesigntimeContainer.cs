@@ -6,7 +6,6 @@ using VALRELIO.Runtime.Metadata.Engine.Storages;
 using VALRELIO.Runtime.Metadata.Listener;
 using VALRELIO.Runtime.Metadata.Model;
 using VALRELIO.Studio.Metadata.Utils;
-using VALRELIO.Runtime.Core.Common.NumberEngine;
 
 namespace VALRELIO.Studio.Metadata.Engine
 {

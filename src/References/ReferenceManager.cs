@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using VALRELIO.Runtime.Core;
-using VALRELIO.Runtime.Common;
 using VALRELIO.Studio.Metadata.Engine;
 using VALRELIO.Studio.Metadata.References.Model;
 using VALRELIO.Studio.Metadata.References.Storage;

@@ -1,5 +1,4 @@
 using VALRELIO.Runtime.Metadata.Model;
-using VALRELIO.Runtime.Metadata.Model.DataService;
 using System;
 
 namespace VALRELIO.Studio.Metadata.Service

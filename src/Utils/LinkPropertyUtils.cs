@@ -1,4 +1,3 @@
-using VALRELIO.Runtime.Common.Utils;
 using VALRELIO.Runtime.Metadata.Model.Entity;
 using VALRELIO.Studio.Metadata.Engine;
 using System;

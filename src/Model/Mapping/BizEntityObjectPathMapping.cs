@@ -1,4 +1,3 @@
-using VALRELIO.Runtime.Core.XmlSerialization;
 using VALRELIO.Runtime.Metadata.Model;
 using VALRELIO.Runtime.Metadata.Model.BizComponent;
 

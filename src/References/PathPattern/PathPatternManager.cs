@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Text;
 using System.Xml;
 using VALRELIO.Runtime.Metadata.Model;
-using VALRELIO.Runtime.Common;
 namespace VALRELIO.Studio.Metadata.References.PathPattern
 {
     /// <summary>

@@ -4,7 +4,6 @@ using System.Text;
 using VALRELIO.Runtime.Metadata.Converters;
 using VALRELIO.Runtime.Metadata.Engine.Serialization;
 using VALRELIO.Runtime.Metadata.Model;
-using XStream.Core;
 using System.IO;
 using Common.Logging;
 using VALRELIO.Studio.Metadata.References.Model;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace VALRELIO.Studio.Metadata.References.PathPattern.PathModel {
     public class ObjectModePathParserUtil {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VALRELIO.Runtime.Metadata.Model;
-using VALRELIO.Studio.Metadata.External.Common;
 using VALRELIO.Studio.Metadata.References.Process.Change;
 using System.Diagnostics;
 
