@@ -1,0 +1,42 @@
+using System;
+using System.Globalization;
+using System.IO;
+using VALRELIO.Runtime.Metadata.Model;
+
+namespace VALRELIO.Studio.Metadata.Tests
+{
+    /// <summary>The sample folder example/metadata, and fresh copies of it for tests that change it.</summary>
+    static class Sample
+    {
+        public const string Namespace = "Demo";
+
+        public static readonly CultureInfo EnglishCulture = CultureInfo.GetCultureInfo("en-US");
+
+        public static string Root
+        {
+            get
+            {
+                var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+                while (!Directory.Exists(Path.Combine(dir.FullName, "example", "metadata"))) dir = dir.Parent;
+                return Path.Combine(dir.FullName, "example", "metadata");
+            }
+        }
+
+        public static string Copy()
+        {
+            var target = Path.Combine(Path.GetTempPath(), "metadata-" + Guid.NewGuid().ToString("N"));
+            foreach (var file in Directory.GetFiles(Root, "*", SearchOption.AllDirectories))
+            {
+                var copy = target + file.Substring(Root.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            return target;
+        }
+
+        public static string English(this IMultilingualField field)
+        {
+            return field.GetValue(EnglishCulture);
+        }
+    }
+}
