@@ -39,6 +39,7 @@ namespace VALRELIO.Studio.Metadata.Engine
         /// and RemoveRefEngine skip all reference-manager linking.
         /// </summary>
         private ReferenceManager _refManager;
+        private NullReferenceManager _nullRefManager;
         private EditableAliasCompositeMetadataContainer _container;
 
         /// <summary>
@@ -55,8 +56,8 @@ namespace VALRELIO.Studio.Metadata.Engine
 
 
         /// <summary>
-        /// Builds an engine over the platform metadata only, with no reference manager and with
-        /// change notifications off.
+        /// Builds an engine over the platform metadata only, with no reference index (RefManager is a
+        /// NullReferenceManager) and with change notifications off.
         /// </summary>
         internal MetadataDesigntimeEngine()
         {
@@ -94,8 +95,8 @@ namespace VALRELIO.Studio.Metadata.Engine
 
 
         /// <summary>
-        /// Builds a file-backed engine with no reference manager, whose container events are not
-        /// forwarded to this engine's events.
+        /// Builds a file-backed engine with no reference index (RefManager is a NullReferenceManager),
+        /// whose container events are not forwarded to this engine's events.
         /// </summary>
         internal MetadataDesigntimeEngine(string rootPath, string rootNamespace = "")
         {
@@ -103,6 +104,7 @@ namespace VALRELIO.Studio.Metadata.Engine
 
             _container = new EditableAliasCompositeMetadataContainer(rootPath, new MetadataDesigntimeContainer(metadataStorage),
                                                                       true);
+            _container.Engine = this;
 
             NotifyEnabled = true;
         }
@@ -304,7 +306,7 @@ namespace VALRELIO.Studio.Metadata.Engine
         {
             get
             {
-                return _refManager;
+                return (IReferenceManager)_refManager ?? (_nullRefManager ?? (_nullRefManager = new NullReferenceManager(this)));
             }
         }
 

@@ -5,6 +5,7 @@ namespace VALRELIO.Studio.Metadata.References.Process.Change {
         object _obj;
         string _propertyName;
         object _newValue;
+        object _oldValue;
         MetadataChangeDescription _metadata;
         
         public ReflectPropertyChange(MetadataChangeDescription metadata, object obj, string propertyName, object newValue):this(obj, propertyName, newValue) {
@@ -39,7 +40,12 @@ namespace VALRELIO.Studio.Metadata.References.Process.Change {
         public override void Excute() {
             _hasExute = true;
 
+            _oldValue = ReflectHelper.GetPropertyValue(_obj, _propertyName);
             ReflectHelper.SetPropertyValue(_obj, _propertyName, _newValue);
+        }
+
+        public override void Undo() {
+            ReflectHelper.SetPropertyValue(_obj, _propertyName, _oldValue);
         }
 
         public override void PreviewChange(PreviewCallBack previewCallBack) {
