@@ -2,6 +2,10 @@ using System;
 using System.Globalization;
 using System.IO;
 using VALRELIO.Runtime.Metadata.Model;
+using Xunit;
+
+// The reference index of every engine shares one all.index file, and the service manager is static.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace VALRELIO.Studio.Metadata.Tests
 {
