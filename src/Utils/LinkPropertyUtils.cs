@@ -151,6 +151,7 @@ namespace VALRELIO.Studio.Metadata.Utils
                 {
                     vrelation.SourceEntityName = entity.FullName;
                     vrelation.SourcePropertyName = info.Name;
+                    vrelation.DestinationEntityName = relation.DestinationEntityName;
                     vrelation.DestinationPropertyName = relation.DestinationPropertyName;
 
                 }
@@ -158,6 +159,7 @@ namespace VALRELIO.Studio.Metadata.Utils
                 {
                     vrelation.DestinationEntityName = entity.FullName;
                     vrelation.DestinationPropertyName = info.Name;
+                    vrelation.SourceEntityName = relation.SourceEntityName;
                     vrelation.SourcePropertyName = relation.SourcePropertyName;
                 }
                 engine.AddObject(vrelation);
