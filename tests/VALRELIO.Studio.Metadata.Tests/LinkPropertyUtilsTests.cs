@@ -59,7 +59,6 @@ namespace VALRELIO.Studio.Metadata.Tests
             Assert.Equal(Customer, LinkPropertyUtils.GetOppositeEntity(shop, "Owner")?.FullName);
         }
 
-        // The last line fails until the same fix.
         [Fact]
         public void DestinationSidePropertyMakesTheEntityTheDestination()
         {
