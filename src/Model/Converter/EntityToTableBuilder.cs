@@ -1568,7 +1568,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                 var tbFullNames = (_engine as IMetadataDesigntimeEngine).GetFullNames(RootObjectType.Table);
                 var origiN = tbFullNames.Where(tbName => tbName.StartsWith(_persistentEntityInfo.Namespace)).ToArray();
 
-                string[] WithOutNameSpace = origiN.Select(tbFullName => tbFullName.Remove(0, _persistentEntityInfo.Namespace.Length)).ToArray();
+                string[] WithOutNameSpace = origiN.Select(tbFullName => tbFullName.Remove(0, _persistentEntityInfo.Namespace.Length + 1)).ToArray();
 
                 return ModelUtils.GetTbElementUniqueStr(WithOutNameSpace, result);
             }
