@@ -313,7 +313,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
             switch (strs.Length)
             {
                 case 1:
-                    res += string.Format("{0}{1}", strs.Last(), strs.Last());
+                    res += string.Format("{0}{1}", strs.Last()[0].ToString().ToUpper(), strs.Last().Substring(1).ToLower());
                     break;
                 case 2:
                     var lastStr = strs.Last();
