@@ -85,11 +85,6 @@ namespace VALRELIO.Runtime.Metadata.Model
             if (field == null) return;
             foreach (var pair in field.Values) Values[pair.Key] = pair.Value;
         }
-
-        public override string ToString()
-        {
-            return string.Join("; ", Values.Select(pair => pair.Key + "=" + pair.Value));
-        }
     }
 
     public interface IExtendDataItem
@@ -482,16 +477,14 @@ namespace VALRELIO.Runtime.Metadata.Listener
 
     public class PropertyChangedArgs : EventArgs
     {
-        public PropertyChangedArgs(string propertyName, object oldValue, object newValue)
+        public PropertyChangedArgs(string propertyName, object oldValue)
         {
             PropertyName = propertyName;
             OldValue = oldValue;
-            NewValue = newValue;
         }
 
         public string PropertyName { get; private set; }
         public object OldValue { get; private set; }
-        public object NewValue { get; private set; }
     }
 
     public delegate void MetadataPropertyChangedHandler(object sender, PropertyChangedArgs args);
@@ -545,7 +538,7 @@ namespace VALRELIO.Runtime.Metadata.Listener
         protected void OnPropertyChanged(string propertyName, object oldValue, object newValue)
         {
             var handler = metadataPropertyChanged;
-            if (handler != null) handler(this, new PropertyChangedArgs(propertyName, oldValue, newValue));
+            if (handler != null) handler(this, new PropertyChangedArgs(propertyName, oldValue));
         }
 
         internal void ResetOwnership()
