@@ -347,7 +347,7 @@ namespace VALRELIO.Runtime.Metadata.Engine.Containers
         protected IEnumerable<KeyValuePair<string, IMetadataContainer>> InnerContainers { get { return _containers; } }
 
         /// <summary>The engine given to containers added without one.</summary>
-        public IMetadataEngine Engine { get; set; }
+        public virtual IMetadataEngine Engine { get; set; }
 
         public void AddContainer(string key, IMetadataContainer container)
         {
@@ -420,7 +420,7 @@ namespace VALRELIO.Runtime.Metadata.Engine.Containers
 
         public IEditableMetadataContainer BaseContainer { get; private set; }
 
-        public new IMetadataEngine Engine
+        public override IMetadataEngine Engine
         {
             get { return base.Engine; }
             set

@@ -115,20 +115,26 @@ namespace VALRELIO.Runtime.Metadata.Model
 
         public string GetValue(string key)
         {
-            var item = Items.FirstOrDefault(i => string.Equals(i.Key, key, StringComparison.OrdinalIgnoreCase));
+            var item = Find(key);
             return item == null ? null : item.Value;
         }
 
         public void SetValue(string key, string value)
         {
-            var item = Items.FirstOrDefault(i => string.Equals(i.Key, key, StringComparison.OrdinalIgnoreCase));
+            var item = Find(key);
             if (item == null) Items.Add(new ExtendDataItem { Key = key, Value = value });
             else item.Value = value;
         }
 
         public bool HasExtendData(string key, string value)
         {
-            return GetValue(key) == value && Items.Any(i => string.Equals(i.Key, key, StringComparison.OrdinalIgnoreCase));
+            var item = Find(key);
+            return item != null && item.Value == value;
+        }
+
+        private ExtendDataItem Find(string key)
+        {
+            return Items.FirstOrDefault(i => string.Equals(i.Key, key, StringComparison.OrdinalIgnoreCase));
         }
 
         public void Assign(IExtendDataList source)
@@ -367,6 +373,13 @@ namespace VALRELIO.Runtime.Metadata.Model
             if (NotifyEnabled && !Equals(oldValue, value)) OnPropertyChanged(propertyName, oldValue, value);
         }
 
+        /// <summary>An item of the engine that this object, or its root, was loaded by; null without one.</summary>
+        protected T GetObject<T>(string fullName) where T : class
+        {
+            var aware = this as IMetadataEngineAware ?? Utils.MetadataUtils.GetParent<IMetadataEngineAware>(this);
+            return aware == null || aware.Engine == null || string.IsNullOrEmpty(fullName) ? null : aware.Engine.TryGetObject<T>(fullName);
+        }
+
         /// <summary>Makes a child object part of this one, so that it finds its root and engine.</summary>
         protected T Adopt<T>(T child, string memberName) where T : class
         {
@@ -397,11 +410,6 @@ namespace VALRELIO.Runtime.Metadata.Model
         public abstract RootObjectType ObjectType { get; }
 
         public IMetadataEngine Engine { get { return engine; } set { engine = value; } }
-
-        protected T GetObject<T>(string fullName) where T : class
-        {
-            return Engine == null || string.IsNullOrEmpty(fullName) ? null : Engine.TryGetObject<T>(fullName);
-        }
     }
 
     public class VALRELIOMetadataException : Exception

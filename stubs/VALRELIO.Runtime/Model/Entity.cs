@@ -123,11 +123,7 @@ namespace VALRELIO.Runtime.Metadata.Model.Entity
 
         public IRelationInfo Relation
         {
-            get
-            {
-                var aware = MetadataUtils.GetParent<IMetadataEngineAware>(this);
-                return aware == null || aware.Engine == null || string.IsNullOrEmpty(relationName) ? null : aware.Engine.TryGetObject<IRelationInfo>(relationName);
-            }
+            get { return GetObject<IRelationInfo>(relationName); }
         }
 
         /// <summary>True when the entity holding this property is the relation's source through it.</summary>
@@ -148,9 +144,7 @@ namespace VALRELIO.Runtime.Metadata.Model.Entity
             get
             {
                 var relation = Relation;
-                var aware = MetadataUtils.GetParent<IMetadataEngineAware>(this);
-                if (relation == null) return null;
-                return aware.Engine.TryGetObject<IPersistentEntityInfo>(IsSource ? relation.DestinationEntityName : relation.SourceEntityName);
+                return relation == null ? null : GetObject<IPersistentEntityInfo>(IsSource ? relation.DestinationEntityName : relation.SourceEntityName);
             }
         }
     }
