@@ -42,7 +42,7 @@ namespace VALRELIO.Studio.Metadata.Tests
         [Fact]
         public void AliasDescriptionAndTypeAreReadWithoutLoading()
         {
-            var engine = MetadataDesigntimeEngineFactory.GetEngine(Sample.Root, new MetadataFileStorage(Sample.Root, Sample.Namespace));
+            var engine = Sample.Open(Sample.Root);
 
             Assert.Equal("Customer table", engine.GetMetadataAlias("Demo.Tables.T_CUSTOMER").English());
             Assert.Equal("Customer data", engine.GetMetadataDescription("Demo.Tables.T_CUSTOMER").English());
@@ -83,7 +83,7 @@ namespace VALRELIO.Studio.Metadata.Tests
         public void EditsThroughTheEngineReachItsListeners()
         {
             var root = Sample.Copy();
-            var engine = MetadataDesigntimeEngineFactory.GetEngine(root, new MetadataFileStorage(root, Sample.Namespace));
+            var engine = Sample.Open(root);
             var events = new List<string>();
             engine.MetadataAdded += m => events.Add("added " + m.FullName);
             engine.MetadataLoaded += m => events.Add("loaded " + m.FullName);
@@ -114,7 +114,7 @@ namespace VALRELIO.Studio.Metadata.Tests
         [Fact]
         public void RenamingAnItemReKeysIt()
         {
-            var engine = MetadataDesigntimeEngineFactory.GetEngine(Sample.Root, new MetadataFileStorage(Sample.Root, Sample.Namespace));
+            var engine = Sample.Open(Sample.Root);
             var order = engine.TryGetObject("Demo.Sales.Order");
 
             order.Name = "PurchaseOrder";

@@ -17,7 +17,7 @@ namespace VALRELIO.Studio.Metadata.Tests
         public LinkPropertyUtilsTests()
         {
             var root = Sample.Copy();
-            engine = MetadataDesigntimeEngineFactory.GetEngine(root, new MetadataFileStorage(root, Sample.Namespace));
+            engine = Sample.Open(root);
             var party = Make("Party", null);
             var owner = new LinkPropertyInfo { Name = "Owner", IsAbstracted = true, IsNullable = true, ColumnName = "F_OWNER_ID",
                 RelationName = "Demo.Sales.R_Party_Owner", DataType = new DataType(BasicDataType.Object, Customer) };

@@ -22,7 +22,7 @@ namespace VALRELIO.Studio.Metadata.Tests
         public void ReferencedEngineItemsAreSeenUntilRemoved()
         {
             var root = Sample.Copy();
-            var engine = MetadataDesigntimeEngineFactory.GetEngine(root, new MetadataFileStorage(root, Sample.Namespace));
+            var engine = Sample.Open(root);
             var library = LibraryFolder();
             var other = MetadataDesigntimeEngineFactory.GetEngine(library, new MetadataFileStorage(library, ""));
 
@@ -43,7 +43,7 @@ namespace VALRELIO.Studio.Metadata.Tests
         public void AnEngineWithoutReferenceIndexCanBeReferenced()
         {
             var root = Sample.Copy();
-            var engine = MetadataDesigntimeEngineFactory.GetEngine(root, new MetadataFileStorage(root, Sample.Namespace));
+            var engine = Sample.Open(root);
             var other = MetadataDesigntimeEngineFactory.GetEngine(LibraryFolder(), "");
 
             engine.AddRefEngine("lib", other);

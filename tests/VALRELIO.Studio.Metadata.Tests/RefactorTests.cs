@@ -19,7 +19,7 @@ namespace VALRELIO.Studio.Metadata.Tests
         public RefactorTests()
         {
             var root = Sample.Copy();
-            _engine = MetadataDesigntimeEngineFactory.GetEngine(root, new MetadataFileStorage(root, Sample.Namespace));
+            _engine = Sample.Open(root);
             _engine.MetadataSaved += info => _saved.Add(info.MetadataFullName);
         }
 

@@ -10,11 +10,6 @@ namespace VALRELIO.Studio.Metadata.Tests
 {
     public class ReferenceIndexTests
     {
-        static IMetadataDesigntimeEngine Open(string root)
-        {
-            return MetadataDesigntimeEngineFactory.GetEngine(root, new MetadataFileStorage(root, Sample.Namespace));
-        }
-
         static string[] Influences(IMetadataDesigntimeEngine engine, string name)
         {
             return engine.RefManager.SearchInflucences(name).Select(w => w.MetadataName).OrderBy(n => n).ToArray();
@@ -43,7 +38,7 @@ namespace VALRELIO.Studio.Metadata.Tests
         public void IndexesTheFolderAndFindsWhatReferencesAnItem()
         {
             var root = Sample.Copy();
-            var engine = Open(root);
+            var engine = Sample.Open(root);
 
             engine.RefManager.CheckAllReferences(true);
 
@@ -60,12 +55,12 @@ namespace VALRELIO.Studio.Metadata.Tests
         public void ASecondEngineReloadsTheIndexAndForceRebuildsIt()
         {
             var root = Sample.Copy();
-            Open(root).RefManager.CheckAllReferences(true);
+            Sample.Open(root).RefManager.CheckAllReferences(true);
             var refFile = Path.Combine(IndexFolder(root), "Demo.Sales.Order.ref");
             var longAgo = new DateTime(2000, 1, 1);
             File.SetLastWriteTime(refFile, longAgo);
 
-            var engine = Open(root);
+            var engine = Sample.Open(root);
             Assert.Equal(WhatReferencesCustomer, Influences(engine, "Demo.Sales.Customer"));
             engine.RefManager.CheckAllReferences(false);
             Assert.Equal(longAgo, File.GetLastWriteTime(refFile));
@@ -77,13 +72,13 @@ namespace VALRELIO.Studio.Metadata.Tests
         public void ChangedFilesAreReindexedAndRemovedOnesDropped()
         {
             var root = Sample.Copy();
-            Open(root).RefManager.CheckAllReferences(true);
+            Sample.Open(root).RefManager.CheckAllReferences(true);
             File.Delete(Path.Combine(root, "Sales", "Order.metadata.entity"));
             var vip = Path.Combine(root, "Sales", "VipCustomer.metadata.entity");
             File.WriteAllText(vip, File.ReadAllText(vip).Replace("<parentEntityName>Demo.Sales.Customer</parentEntityName>", ""));
             File.SetLastWriteTime(vip, DateTime.Now.AddMinutes(1));
 
-            var engine = Open(root);
+            var engine = Sample.Open(root);
             engine.RefManager.CheckAllReferences(false);
 
             Assert.False(File.Exists(Path.Combine(IndexFolder(root), "Demo.Sales.Order.ref")));
@@ -95,7 +90,7 @@ namespace VALRELIO.Studio.Metadata.Tests
         public void ASaveReindexesTheSavedItem()
         {
             var root = Sample.Copy();
-            var engine = Open(root);
+            var engine = Sample.Open(root);
             engine.RefManager.CheckAllReferences(true);
             var vip = engine.TryGetObject<Runtime.Metadata.Model.Entity.PersistentEntityInfo>("Demo.Sales.VipCustomer");
 
@@ -110,7 +105,7 @@ namespace VALRELIO.Studio.Metadata.Tests
         public void AnEngineFindsWhatItsReferencingEnginesHold()
         {
             var root = Sample.Copy();
-            var sales = Open(root);
+            var sales = Sample.Open(root);
             var library = RefEngineTests.LibraryFolder();
             var engine = MetadataDesigntimeEngineFactory.GetEngine(library, new MetadataFileStorage(library, ""));
 

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using VALRELIO.Runtime.Metadata.Model;
+using VALRELIO.Studio.Metadata.Engine;
 using Xunit;
 
 // The reference index of every engine shares one all.index file, and the service manager is static.
@@ -36,6 +37,12 @@ namespace VALRELIO.Studio.Metadata.Tests
                 File.Copy(file, copy);
             }
             return target;
+        }
+
+        /// <summary>An engine with a reference index over a sample folder, as the studio opens one.</summary>
+        public static IMetadataDesigntimeEngine Open(string root)
+        {
+            return MetadataDesigntimeEngineFactory.GetEngine(root, new MetadataFileStorage(root, Namespace));
         }
 
         public static string English(this IMultilingualField field)
