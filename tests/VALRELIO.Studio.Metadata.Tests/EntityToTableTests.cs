@@ -204,12 +204,13 @@ namespace VALRELIO.Studio.Metadata.Tests
             var index = new IndexInfo { Name = "I_ORDER_DATE" };
             index.Columns.Add(new SortedColumnInfo { ColumnName = "F_ORDER_DATE", IsAsc = true });
             old.Indexes.Add(index);
+            ((PersistentPropertyInfo)engine.TryGetObject<IPersistentEntityInfo>("Demo.Sales.Order").Properties["OrderDate"]).CreateIndex = true;
 
             var order = Convert("Demo.Sales.Order").Single();
 
             Assert.Equal("UserDefine", order.Columns["F_REMARK"].ExtData.GetValue("Creator"));
             Assert.True(order.ForeignKeys.Contains("FK_ORDER_REMARK"));
-            Assert.True(order.Indexes.Contains("I_ORDER_DATE"));
+            Assert.Equal("I_ORDER_DATE", order.Indexes.Single(i => i.Columns.First().ColumnName == "F_ORDER_DATE").Name);
         }
 
         [Fact]

@@ -641,8 +641,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
 
                             if (talIndex.Columns.First().ColumnName == columnName)
                             {
-                                //remove the collumn
-                                _dataTableInfo.Indexes.Remove(talIndex.Name);
+                                //the table already has an index on the column: keep it
                                 isEmpty = true;
                                 break;
                             }
