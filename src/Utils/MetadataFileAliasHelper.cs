@@ -158,8 +158,9 @@ namespace VALRELIO.Studio.Metadata.Utils
             // Positions the reader on the root element, so the first Read enters the root's
             // children.
             reader.MoveToContent();
+            reader.Read();
 
-            while (reader.Read())
+            while (!reader.EOF)
             {
                 reader.MoveToContent();
                 if (string.Equals(reader.Name, elementName))

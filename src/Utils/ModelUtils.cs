@@ -59,7 +59,7 @@ namespace VALRELIO.Studio.Metadata.Utils
         public static string GetTbElementUniqueStr(string[] existFullNames, string baseName)
         {
             int seqNo = 0;
-            string newName=baseName;
+            string newName=baseName.Length > 30 ? baseName.Substring(0, 30) : baseName;
             bool hasMatch = true;
             while (hasMatch)
             {

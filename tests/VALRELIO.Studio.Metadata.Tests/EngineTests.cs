@@ -56,6 +56,8 @@ namespace VALRELIO.Studio.Metadata.Tests
                 Assert.Equal("订单", MetadataFileAliasHelper.ReadAlias(stream, false).GetValue(System.Globalization.CultureInfo.GetCultureInfo("zh-CN")));
                 Assert.Equal("An order of a customer", MetadataFileAliasHelper.ReadDescription(stream, true).English());
             }
+            var compact = "<PersistentEntityInfo><name>Order</name><alias><en-US>Order</en-US></alias></PersistentEntityInfo>";
+            Assert.Equal("Order", MetadataFileAliasHelper.ReadAlias(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(compact))).English());
         }
 
         [Fact]

@@ -94,6 +94,8 @@ namespace VALRELIO.Studio.Metadata.Tests
             Assert.Equal("I_INVOICE_NO_SALES_INVOICE", table.Indexes.Single().Name);
             Assert.Equal("Demo.Sales.T_SALES_INVOICE", invoice.TableName);
             Assert.Equal("F_INVOICE_NO", ((IPersistentPropertyInfo)invoice.Properties["InvoiceNo"]).ColumnName);
+            Entity("SalesOrder").Namespace = "Demo.Order"; // a namespace segment that ends the entity's name
+            Assert.Equal("Demo.Order.T_SALES_ORDER", Convert("Demo.Order.SalesOrder").Single().FullName);
         }
 
         [Fact]

@@ -7,7 +7,10 @@ using VALRELIO.Runtime.Metadata.Model.Table;
 using VALRELIO.Runtime.Metadata.Model.UI;
 using VALRELIO.Studio.Metadata.Engine;
 using VALRELIO.Studio.Metadata.References;
+using VALRELIO.Studio.Metadata.References.Manager;
+using VALRELIO.Studio.Metadata.References.PathPattern.PathModel;
 using Xunit;
+using DataType = VALRELIO.Runtime.Metadata.Model.DataType;
 
 namespace VALRELIO.Studio.Metadata.Tests
 {
@@ -42,6 +45,8 @@ namespace VALRELIO.Studio.Metadata.Tests
             var oneToMany = Get<IRelationInfo>("Demo.Sales.R_Customer_Orders");
             var query = Get<IQueryEntityInfo>("Demo.Queries.OrderQuery");
             var page = Get<IPageInfo>("Demo.Pages.OrderPage");
+            var code = new PersistentPropertyInfo { Name = "CustomerCode", DataType = new DataType(BasicDataType.Metadata, "Demo.Sales.Customer#Code") };
+            order.Properties.Add(code);
             var command = Rename("Demo.Sales.Customer", RootObjectType.Entity, "/FullName", "Demo.Sales.Customer", "Demo.Sales.Client");
             var preview = new List<string>();
             command.ChangePreview.PreviewChange((metadata, path, oldValue, newValue) => preview.Add(metadata.Name + path + " " + newValue));
@@ -51,15 +56,32 @@ namespace VALRELIO.Studio.Metadata.Tests
             Assert.True(command.Excute());
 
             Assert.Contains("OrderQuery/Joins[0]/EntityName Demo.Sales.Client", preview);
-            Assert.Equal(6, preview.Count);
+            Assert.Equal(7, preview.Count);
             Assert.Equal("Demo.Sales.Client", vip.ParentEntityName);
             Assert.Equal("Demo.Sales.Client", ((ILinkPropertyInfo)order.Properties["Customer"]).DataType.FullTypeName);
             Assert.Equal("Demo.Sales.Client", manyToOne.DestinationEntityName);
             Assert.Equal("Demo.Sales.Client", oneToMany.SourceEntityName);
             Assert.Equal("Demo.Sales.Client", query.Joins.Single().EntityName);
             Assert.Equal("Demo.Sales.Client", page.DataContext.Single().Fields.Single().DataType.FullTypeName);
+            Assert.Equal("Demo.Sales.Client#Code", code.DataType.FullTypeName);
             Assert.Equal(6, _saved.Count);
             Assert.False(_engine.HasObjectInCache("Demo.Sales.VipCustomer"));
+        }
+
+        [Fact]
+        public void DataItemsThatReferenceEachOtherAreWalkedOnce()
+        {
+            var first = new DataItem { DataType = new DataType(BasicDataType.Metadata, "Demo.Sales.Customer") };
+            var second = new DataItem { DataType = new DataType(BasicDataType.Metadata, "Demo.Sales.Order") };
+            ((ICollection<DataFieldInfo>)first.Fields).Add(new DataFieldInfo { DataItem = second });
+            ((ICollection<DataFieldInfo>)second.Fields).Add(new DataFieldInfo { DataItem = first });
+            var page = new PageInfo { Name = "CyclePage", Namespace = "Demo.Pages" };
+            ((ICollection<DataItem>)page.DataContext).Add(first);
+            var process = ReferenceFactory.GetReferenceProcess(RootObjectType.Page);
+
+            Assert.Equal(new[] { "Demo.Sales.Customer", "Demo.Sales.Order" }, process.BuildReferences(page).Select(r => r.RefMetadataName));
+            process.CreateChange(page, new RootMetadataWrapper(_engine, "Demo.Sales.Order", RootObjectType.Entity), "/FullName", "Demo.Sales.Order", "Demo.Sales.Purchase").Excute();
+            Assert.Equal("Demo.Sales.Purchase", second.DataType.FullTypeName);
         }
 
         [Fact]
@@ -116,6 +138,7 @@ namespace VALRELIO.Studio.Metadata.Tests
             Assert.Equal("Buyer", manyToOne.SourcePropertyName);
             Assert.Equal("Buyer", oneToMany.DestinationPropertyName);
             Assert.Equal("Demo.Sales.Order", manyToOne.SourceEntityName);
+            Assert.False(ObjectModePathParserUtil.IsMatch("/Properties[Customer]/Name", "/Properties[CustomerNo]/Name"));
         }
     }
 }

@@ -54,9 +54,10 @@ namespace VALRELIO.Studio.Metadata.Tests
             Column("J", "text", 2147483647);
             Column("K", "ntext", 1073741823);
             Column("L", "varbinary", -1);
+            Column("M", "money", 19, 4);
 
             Assert.Equal("DECIMAL 12 2, DECIMAL 18 4, BOOLEAN 0 0, DATETIME 0 0, VARCHAR 0 0, NVARCHAR 5 0, "
-                + "NVARCHAR 2000 0, VARCHAR 4000 0, LONGVARCHAR 0 0, LONGNVARCHAR 0 0, VARBINARY 0 0",
+                + "NVARCHAR 2000 0, VARCHAR 4000 0, LONGVARCHAR 0 0, LONGNVARCHAR 0 0, VARBINARY 0 0, DECIMAL 19 4",
                 string.Join(", ", Build().Columns.Select(c => $"{c.DbType} {c.Length} {c.Scale}")));
         }
 

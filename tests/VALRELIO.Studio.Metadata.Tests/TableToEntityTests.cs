@@ -76,6 +76,9 @@ namespace VALRELIO.Studio.Metadata.Tests
             Assert.Equal("OrderLine", Entity(Convert(Table("T_SAL_ORDER_LINE", Col("F_ID")))).Name);
             Assert.Equal("StockEntity", Entity(Convert(Table("StockTable", Col("F_ID")))).Name);
             Assert.Equal("Stock", Entity(Convert(Table("STOCK", Col("F_ID")))).Name);
+            var orders = Table("T_ORDERS", Col("F_ID"));
+            orders.Namespace = "Demo.ORDERS";
+            Assert.Equal("Orders", Entity(Convert(orders)).Name);
             var entity = Entity(Convert(Table("T_PRODUCT", Col("ID"), Col("F_PRODUCT_NAME"), Col("ORDER_DATE"))));
             Assert.Equal("Product", entity.Name);
             Assert.Equal("Id ProductName OrderDate", Properties(entity, p => p.Name));
@@ -84,9 +87,9 @@ namespace VALRELIO.Studio.Metadata.Tests
         [Fact]
         public void TypesLength19And10WithoutScaleAsIntegers()
         {
-            var entity = Entity(Convert(Table("T_TYPES", Col("F_ID"), Col("F_COUNT", length: 10), Col("F_PRICE", length: 10, scale: 2), Col("F_CODE", DbType.VARCHAR, 20))));
+            var entity = Entity(Convert(Table("T_TYPES", Col("F_ID"), Col("F_COUNT", length: 10), Col("F_PRICE", length: 10, scale: 2), Col("F_CODE", DbType.VARCHAR, 20), Col("F_NAME", DbType.VARCHAR, 10))));
 
-            Assert.Equal("Int64 Int32 Decimal String", Properties(entity, p => p.DataType.BasicType));
+            Assert.Equal("Int64 Int32 Decimal String String", Properties(entity, p => p.DataType.BasicType));
         }
 
         [Fact]

@@ -242,6 +242,7 @@ namespace VALRELIO.Studio.Metadata.Model.Builder
                 case "TINYINT":
                 case "DECIMAL":
                 case "NUMERIC":
+                case "MONEY":
                 case "SMALLMONEY":
                 case "FLOAT":
                 case "REAL":

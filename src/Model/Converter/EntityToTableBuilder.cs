@@ -158,6 +158,8 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                 bool isContinueBuildInheritEntity = (MessageBox.Show(strbld.ToString(), "确认", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes);
                 if (isContinueBuildInheritEntity)
                 {
+                    //the given name is the parent's table: each sub-entity's table takes its own name
+                    _destObjectName = null;
                     foreach (IPersistentEntityInfo persistentEntityInfo in srcPersistentEntityInfo.InheritedEntities)
                     {
                         if (null == persistentEntityInfo) { continue; }
@@ -1375,7 +1377,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
 
             foreach (string name in names)
             {
-                if (srcName.EndsWith(name))
+                if (result.Length + name.Length == srcName.Length)
                 {
                     result += GetDestObjectName(name, GetTablePrefixCode(srcName));
                 }
@@ -1542,8 +1544,8 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                     break;
             }
 
-            result = result.Replace(DATATABLE_TABLENAME, string.Empty);
-            result = result.Replace(DATATABLE_DATAFIELD, string.Empty);
+            result = result.Replace("_" + DATATABLE_TABLENAME, "_");
+            result = result.Replace("_" + DATATABLE_DATAFIELD, "_");
 
             if (!string.IsNullOrWhiteSpace(result) && result.Length > 30)
             {
@@ -1604,10 +1606,10 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
             IEnumerable<string> columnCollection = _persistentEntityInfo.GetAllPersistentProperties().Where(item => !string.IsNullOrWhiteSpace(item.ColumnName)).Select(item => item.ColumnName);
 
             //in2.entity
-            columnCollection.Union(_persistentEntityInfo.GetAllLinkProperties().Where(item => !string.IsNullOrWhiteSpace(item.Relation.ColumnName)).Select(item => item.ColumnName));
+            columnCollection = columnCollection.Union(_persistentEntityInfo.GetAllLinkProperties().Where(item => !string.IsNullOrWhiteSpace(item.ColumnName)).Select(item => item.ColumnName));
 
             //in datatable
-            columnCollection.Union(_dataTableInfo.Columns.Where(item => !string.IsNullOrWhiteSpace(item.Name)).Select(item => item.Name));
+            columnCollection = columnCollection.Union(_dataTableInfo.Columns.Where(item => !string.IsNullOrWhiteSpace(item.Name)).Select(item => item.Name));
 
             return columnCollection.ToArray();
         }

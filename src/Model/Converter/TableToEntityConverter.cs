@@ -61,7 +61,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
             foreach (var dataColumn in _dataTableInfo.Columns)
             {
                 var lp = _persistentEntityInfo.GetAllLinkProperties().Where(linkProperty => linkProperty.ColumnName == dataColumn.Name).FirstOrDefault();
-                if (lp != null && !lp.ColumnName.Equals(_dataTableInfo.PrimaryKey.Columns[0].ColumnName)) continue;
+                if (lp != null && !lp.ColumnName.Equals(_dataTableInfo.PrimaryKey?.Columns[0].ColumnName)) continue;
 
                 var property = new PersistentPropertyInfo();
 
@@ -71,11 +71,11 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                 property.Description = dataColumn.Description;
                 property.IsMultilingual = dataColumn.IsMultilingual;
                 property.IsUnicode = dataColumn.IsMultilingual;
-                if (dataColumn.Length == 19 && dataColumn.Scale == 0)
+                if (dataColumn.BasicDataType == BasicDataType.Decimal && dataColumn.Length == 19 && dataColumn.Scale == 0)
                 {
                     property.DataType = new VALRELIO.Runtime.Metadata.Model.DataType(BasicDataType.Int64);
                 }
-                else if (dataColumn.Length == 10 && dataColumn.Scale == 0)
+                else if (dataColumn.BasicDataType == BasicDataType.Decimal && dataColumn.Length == 10 && dataColumn.Scale == 0)
                 {
                     property.DataType = new VALRELIO.Runtime.Metadata.Model.DataType(BasicDataType.Int32);
                 }
@@ -139,7 +139,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                     for (int i = 0; i < columns.Count; i++)
                     {
                         //判断是否是1对1，否则是1对多
-                        if (!columns[i].ColumnName.Equals(_dataTableInfo.PrimaryKey.Columns[0].ColumnName))
+                        if (!columns[i].ColumnName.Equals(_dataTableInfo.PrimaryKey?.Columns[0].ColumnName))
                         {
                             CreateLinkPropertyMany2One(columns[i] as ColumnMapInfo, dataForeignKeyInfo as ForeignKeyInfo);
                         }
@@ -262,7 +262,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                         var values = srcObjectName.Split('.');
                         foreach (var name in values)
                         {
-                            result += srcObjectName.EndsWith(name) ? GetDestEntityName(name) : name + ".";
+                            result += result.Length + name.Length == srcObjectName.Length ? GetDestEntityName(name) : name + ".";
                         }
                     }
                 }
@@ -297,7 +297,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                         var values = srcObjectName.Split('.');
                         foreach (var name in values)
                         {
-                            result += srcObjectName.EndsWith(name) ? GetDestEntityName(name) : name + ".";
+                            result += result.Length + name.Length == srcObjectName.Length ? GetDestEntityName(name) : name + ".";
                         }
                     }
                 }

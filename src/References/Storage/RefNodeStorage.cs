@@ -77,7 +77,6 @@ namespace VALRELIO.Studio.Metadata.References.Storage
                     refNode.Id = fileName;
                     refNode.ObjectType = file.MetadataType;
                 }
-                refNode.MetadataTimeStamp = timestamp;
                 refNode.MetadataName = fileName;
 
                 AddRefNodeToDict(refNode, refNode.Id);
@@ -88,6 +87,7 @@ namespace VALRELIO.Studio.Metadata.References.Storage
                     IReference[] references = refProcess.BuildReferences(metadataObject);
                     refNode.References.Clear();
                     Array.ForEach(references, reference => refNode.References.Add(reference));
+                    refNode.MetadataTimeStamp = timestamp;
                     SaveRefNode(refNode);
                 }
                 catch (Exception ex)

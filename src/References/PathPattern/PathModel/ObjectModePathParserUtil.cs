@@ -67,8 +67,9 @@ namespace VALRELIO.Studio.Metadata.References.PathPattern.PathModel {
 
                 var p = pattern.Substring(patternNameIndex, lastBracketIndex - patternNameIndex).Trim(new char[] { '[', ']' });
                 if (!String.IsNullOrEmpty(p)) {
-                    if (path.Length <= lastBracketIndex || path.Length <= patternNameIndex) return false;
-                    var pp = path.Substring(patternNameIndex, lastBracketIndex - patternNameIndex).Trim(new char[] { '[', ']' });
+                    var pathBracketIndex = path.IndexOf(']');
+                    if (pathBracketIndex < pathNameIndex) return false;
+                    var pp = path.Substring(pathNameIndex, pathBracketIndex - pathNameIndex).Trim(new char[] { '[', ']' });
                     if (p != pp) return false;
                 }
             }

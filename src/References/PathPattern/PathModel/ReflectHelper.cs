@@ -30,6 +30,7 @@ namespace VALRELIO.Studio.Metadata.References.PathPattern.PathModel {
                 var field = GetField(obj.GetType(), propertyName);
                 if (field != null) {
                     field.SetValue(obj, value);
+                    return true;
                 }
 
                 return false;

@@ -97,6 +97,7 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl {
 
                     /*找到Set位置，应用变动*/
                     refObjs.Clear();
+                    sameReferenceObject = sameReferenceObjectPath;
                     var sourObjPath = refPropPattern.SrcPropPattern;
                     var refPath = sameReferenceObject.ObjectPath;
                     while (sameReferenceObject != null && !refObjs.Contains(refPath)) {
@@ -145,7 +146,7 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl {
                 if (String.Equals(metadata.FullName, referenceFullName, StringComparison.OrdinalIgnoreCase) && String.Equals(pathForRefMetadata.ObjectPath, FullNamePath, StringComparison.OrdinalIgnoreCase)) continue;
                 var newValue = newRefMetadataFullName;
                 if (hasPost) {
-                    newValue = newRefMetadataFullName + "#" + newRefMetadataFullName;
+                    newValue = newRefMetadataFullName + ((string)pathForRefMetadata.Model).Substring(refMetadataName.Length);
                 }
                 changes.Add(new ReflectPropertyChange(new MetadataChangeDescription(metadata, pathForRefMetadata.ObjectPath, oldRefMetadataFullName, newValue), pathForRefMetadata.Parent.Model, pathForRefMetadata.MemberName, newValue));
                 if (justOne) {

@@ -50,16 +50,18 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl
             return allChanges;
         }
 
-        private bool AddDataContextChange(IPageInfo pageInfo, string oldValue, string newValue, IDataItem[] items, IList<IMetadataChange> allChanges, bool justOne)
+        private bool AddDataContextChange(IPageInfo pageInfo, string oldValue, string newValue, IDataItem[] items, IList<IMetadataChange> allChanges, bool justOne, HashSet<IDataItem> visited = null)
         {
+            if (visited == null) visited = new HashSet<IDataItem>();
             foreach (IDataItem di in items)
             {
+                if (!visited.Add(di)) continue;
                 if (AddChange(pageInfo, di.DataType, oldValue, newValue, allChanges) && justOne)
                 {
                     return true;
                 }
                 //subItems
-                if (di.Items != null && AddDataContextChange(pageInfo, oldValue, newValue, di.Items.ToArray(), allChanges, justOne))
+                if (di.Items != null && AddDataContextChange(pageInfo, oldValue, newValue, di.Items.ToArray(), allChanges, justOne, visited))
                 {
                     return true;
                 }
@@ -73,7 +75,7 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl
                         return true;
                     }
                     IDataItem fDI = field.DataItem;
-                    if (fDI != null && !items.Contains(fDI) && AddDataContextChange(pageInfo, oldValue, newValue, new IDataItem[] { fDI }, allChanges, justOne))
+                    if (fDI != null && !items.Contains(fDI) && AddDataContextChange(pageInfo, oldValue, newValue, new IDataItem[] { fDI }, allChanges, justOne, visited))
                     {
                         return true;
                     }
@@ -96,7 +98,7 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl
                         {
                             dtFullName = dtFullName.Remove(index);
                             var val = newValue as string;
-                            newValue = val + '#' + val;
+                            newValue = val + dt.FullTypeName.Substring(index);
                         }
                     }
                     if (string.Equals(dtFullName, oldValue, StringComparison.OrdinalIgnoreCase))
@@ -113,16 +115,18 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl
             return false;
         }
 
-        private void AddDataContextReference(List<Model.IReference> list, IDataItem[] items)
+        private void AddDataContextReference(List<Model.IReference> list, IDataItem[] items, HashSet<IDataItem> visited = null)
         {
             if (items == null) return;
+            if (visited == null) visited = new HashSet<IDataItem>();
             foreach (IDataItem di in items)
             {
+                if (!visited.Add(di)) continue;
                 AddDataTypeToReference(di.DataType, list);
                 //subItems
                 if (di.Items != null)
                 {
-                    AddDataContextReference(list, di.Items.ToArray());
+                    AddDataContextReference(list, di.Items.ToArray(), visited);
                 }
 
                 IDataFieldInfo[] fields = di.Fields.ToArray();
@@ -134,7 +138,7 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl
                     IDataItem fDI = field.DataItem;
                     if (fDI != null && !items.Contains(fDI))
                     {
-                        AddDataContextReference(list, new IDataItem[] { fDI });
+                        AddDataContextReference(list, new IDataItem[] { fDI }, visited);
                     }
                 }
             }
