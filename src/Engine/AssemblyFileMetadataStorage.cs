@@ -124,7 +124,7 @@ namespace VALRELIO.Studio.Metadata.Engine
         public IMultilingualField GetMetadataAlias(string metadataFullName)
         {
             var info = GetStorageInfo(metadataFullName) as AssemblyFileStorageInfo;
-            if ((object)info == null) { return null; }
+            if (info == null) { return null; }
 
             if (info.Alias == null)
             {
@@ -140,14 +140,14 @@ namespace VALRELIO.Studio.Metadata.Engine
         public IMultilingualField GetMetadataDescription(string metadataFullName)
         {
             var info = GetStorageInfo(metadataFullName) as AssemblyFileStorageInfo;
-            if ((object)info == null) { return null; }
+            if (info == null) { return null; }
 
             if (info.Description == null)
             {
                 Stream stream = _asm.GetManifestResourceStream(info.StorageURL);
-                var des = MetadataFileAliasHelper.ReadDescription(stream, true);
-                if (des == null) des = new MultilingualField();
-                info.Description = des;
+                var description = MetadataFileAliasHelper.ReadDescription(stream, true);
+                if (description == null) description = new MultilingualField();
+                info.Description = description;
             }
 
             return info.Description;
@@ -156,7 +156,7 @@ namespace VALRELIO.Studio.Metadata.Engine
         public RootObjectType? GetMetadataType(string metadataFullName)
         {
             var info = GetStorageInfo(metadataFullName) as AssemblyFileStorageInfo;
-            if ((object)info == null) { return null; }
+            if (info == null) { return null; }
 
             return info.MetadataType;
         }

@@ -79,7 +79,7 @@ namespace VALRELIO.Studio.Metadata.Engine
             // Subscribed before OnMetadataSaved, so on each save the reference node storage is
             // updated before this engine's MetadataSaved listeners run, because multicast
             // delegates are invoked in subscription order.
-            fileContainer.MetadataSaved += new MetadataSavedHandler(refNodeStorage.OnMetadataSaved);
+            fileContainer.MetadataSaved += refNodeStorage.OnMetadataSaved;
             fileContainer.MetadataAdded += OnMetadataAdded;
             fileContainer.MetadataLoaded += OnMetadataLoaded;
             fileContainer.MetadataRefreshed += OnMetadataRefreshed;
@@ -231,7 +231,7 @@ namespace VALRELIO.Studio.Metadata.Engine
 
         public string[] GetFullNames(string containerKey)
         {
-            return (_container as CompositeMetadataContainer).GetFullNames(containerKey);
+            return _container.GetFullNames(containerKey);
         }
 
         /// <summary>

@@ -145,23 +145,23 @@ namespace VALRELIO.Studio.Metadata.Engine
                 }
 
                 //构造元数据的全名
-                var parentPath = fullPath.Replace(_rootPath, "");
+                var relativePath = fullPath.Replace(_rootPath, "");
 
                 // Example: with _rootPath "C:\M" and file "C:\M\Sales\Order.metadata.x",
-                // parentPath is "\Sales\Order.metadata.x". The part before the last ".metadata."
+                // relativePath is "\Sales\Order.metadata.x". The part before the last ".metadata."
                 // is "\Sales\Order", separators become dots, and trimming gives "Sales.Order";
                 // root namespace "App" then makes it "App.Sales.Order".
-                var nameSpace = parentPath.Substring(0, parentPath.LastIndexOf(".metadata.")).Replace(Path.DirectorySeparatorChar, '.').Trim('.');
+                var fullName = relativePath.Substring(0, relativePath.LastIndexOf(".metadata.")).Replace(Path.DirectorySeparatorChar, '.').Trim('.');
                 if (!string.IsNullOrEmpty(_rootNamespace))
                 {
-                    nameSpace = _rootNamespace + "." + nameSpace;
+                    fullName = _rootNamespace + "." + fullName;
                 }
 
                 var rootFile = new RootMetadataFile
                                    {
                                        Type = RootObjectTypeHelper.GetRootObjectType(fileName),
                                        FileName = fullPath,
-                                       FullName = nameSpace
+                                       FullName = fullName
                                    };
 
                 // Add throws when the full name is already present (case-insensitively), so two
@@ -259,9 +259,9 @@ namespace VALRELIO.Studio.Metadata.Engine
                 {
                     using (Stream stream = metadataFile.OpenRead())
                     {
-                        var alias = MetadataFileAliasHelper.ReadDescription(stream, true);
-                        if (alias == null) alias = new MultilingualField();
-                        file.Description = alias;
+                        var description = MetadataFileAliasHelper.ReadDescription(stream, true);
+                        if (description == null) description = new MultilingualField();
+                        file.Description = description;
                     }
                 }
             }
