@@ -109,16 +109,16 @@ namespace VALRELIO.Studio.Metadata.Model.Builder
                         && column.DbType != DbType.VARBINARY
                             )
                     {
-                        var colomnLength = int.Parse(reader["COLUMN_LENGTH"].ToString());
+                        var columnLength = int.Parse(reader["COLUMN_LENGTH"].ToString());
                         // SQL Server reports -1 for (max) types: nvarchar(max) becomes 2000,
                         // varchar(max) becomes 4000, and any other negative length left becomes 0.
                         // Example: an int column has no character length but precision 10, so its
                         // Length is 10.
-                        if (column.DbType == DbType.NVARCHAR && colomnLength == -1) colomnLength = 2000;
-                        if (column.DbType == DbType.VARCHAR && colomnLength == -1) colomnLength = 4000;
-                        if (column.DbType == DbType.NCHAR && colomnLength == -1) colomnLength = 2000;
-                        if (colomnLength < 0) colomnLength = 0;
-                        column.Length = colomnLength;
+                        if (column.DbType == DbType.NVARCHAR && columnLength == -1) columnLength = 2000;
+                        if (column.DbType == DbType.VARCHAR && columnLength == -1) columnLength = 4000;
+                        if (column.DbType == DbType.NCHAR && columnLength == -1) columnLength = 2000;
+                        if (columnLength < 0) columnLength = 0;
+                        column.Length = columnLength;
                     }
                     if (reader["COLUMN_SCALE"] != DBNull.Value)
                     {
@@ -132,12 +132,10 @@ namespace VALRELIO.Studio.Metadata.Model.Builder
                         column.Scale = 2;
                     }
                     // Only the exact text NO gives a non-nullable column.
-                    column.IsNullable = reader["IS_NULLABLE"].ToString() == "NO" ? false : true;
+                    column.IsNullable = reader["IS_NULLABLE"].ToString() != "NO";
                     if (reader["COLUMN_DEFAULT"] != DBNull.Value)
                     {
-                        string defVal = reader["COLUMN_DEFAULT"].ToString();
-                        defVal = CalcColumnDefaultValue(defVal);
-                        column.DefaultValue = defVal;
+                        column.DefaultValue = CalcColumnDefaultValue(reader["COLUMN_DEFAULT"].ToString());
                     }
 
                     // The key is always named "id" and is created at the first key column met; key
@@ -285,7 +283,7 @@ namespace VALRELIO.Studio.Metadata.Model.Builder
         protected override void BuildForeignKeys()
         {
             //获取外键, uses sp_fkeys
-            IDbCommand cmd = GetForeginKeyCommand(null, null, TableName, Owner);
+            IDbCommand cmd = GetForeignKeyCommand(null, null, TableName, Owner);
 
             using (IDataReader reader = cmd.ExecuteReader())
             {
@@ -351,15 +349,15 @@ namespace VALRELIO.Studio.Metadata.Model.Builder
                     indexInfo.Name = reader["index_name"].ToString();
                     indexInfo.IsClustered = isClustered;
                     indexInfo.IsUniqued = isUniqued;
-                    String index_keys = reader["index_keys"].ToString();
+                    String indexKeys = reader["index_keys"].ToString();
                     int count = 0;
 
                     // Example: index_keys "OrderDate(-), CustomerId" gives OrderDate descending
                     // with OrderNo 0 and CustomerId ascending with OrderNo 1; the "(-)" suffix
                     // marks a descending key.
-                    foreach (string index_key in index_keys.Split(','))
+                    foreach (string indexKey in indexKeys.Split(','))
                     {
-                        string columnName = index_key.Trim();
+                        string columnName = indexKey.Trim();
 
                         SortedColumnInfo sortedColumnInfo = new SortedColumnInfo();
 
@@ -424,7 +422,7 @@ namespace VALRELIO.Studio.Metadata.Model.Builder
         /// Null pkTable and pkOwner put no limit on the referenced table, so the call returns every
         /// key declared on the given foreign-key table.
         /// </summary>
-        private IDbCommand GetForeginKeyCommand(string pkTable, string pkOwner, string fkTable, string fkOwner)
+        private IDbCommand GetForeignKeyCommand(string pkTable, string pkOwner, string fkTable, string fkOwner)
         {
             IDbCommand cmd = Connection.CreateCommand();
             cmd.CommandText = "sp_fkeys";
@@ -473,7 +471,7 @@ namespace VALRELIO.Studio.Metadata.Model.Builder
             parameter.Size = 128;
             // sp_helpindex takes a single object name, so schema and table are joined as
             // "owner.table", for example "dbo.Orders".
-            parameter.Value = string.Format("{0}.{1}", owner, table); ;
+            parameter.Value = string.Format("{0}.{1}", owner, table);
             cmd.Parameters.Add(parameter);
 
             return cmd;
