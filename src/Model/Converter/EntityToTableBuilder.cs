@@ -34,16 +34,16 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
         public const string MANYTOONE_COLUMNNAME_SUFFIX = "_ID";
 
         private IMetadataEngine _engine;
-        private VALRELIO.Runtime.Metadata.Model.Table.IDataTableInfo _dataTableInfo;
+        private IDataTableInfo _dataTableInfo;
         private IRelationInfo _relationInfo;
         private IPersistentEntityInfo _persistentEntityInfo;
-        private List<IRootMetadataObject> _rootMetadataObjectleList;
+        private List<IRootMetadataObject> _rootMetadataObjectList;
         private string _destObjectName;
 
         /// <summary>
         /// 返回多实体共用表中必须的实体类型列
         /// </summary>
-        private VALRELIO.Runtime.Metadata.Model.Table.IDataColumnInfo MultiEntityToSingleTaleColumn
+        private IDataColumnInfo MultiEntityToSingleTableColumn
         {
             get
             {
@@ -124,7 +124,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
         {
             _engine = engine;
             _destObjectName = destObjectName;
-            _rootMetadataObjectleList = new List<IRootMetadataObject>();
+            _rootMetadataObjectList = new List<IRootMetadataObject>();
         }
 
         /// <summary>
@@ -134,12 +134,12 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
         /// <returns>生成的表对象</returns>
         public IRootMetadataObject[] BuildCommonTable(IPersistentEntityInfo srcObject)
         {
-            _rootMetadataObjectleList.Clear();
+            _rootMetadataObjectList.Clear();
 
             //entity to this
             PersistentEntityInfo srcPersistentEntityInfo = srcObject as PersistentEntityInfo;
             IDataTableInfo dataTableInfo = Build(srcPersistentEntityInfo);
-            _rootMetadataObjectleList.Add(dataTableInfo);
+            _rootMetadataObjectList.Add(dataTableInfo);
 
             //find inherit entities include sub-sub...etc. like tree
             if (srcPersistentEntityInfo.InheritedEntities != null && srcPersistentEntityInfo.InheritedEntities.Length > 0)
@@ -167,13 +167,13 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                         IDataTableInfo tempDataTableInfo = Build(persistentEntityInfo as PersistentEntityInfo);
                         if (null != tempDataTableInfo)
                         {
-                            _rootMetadataObjectleList.Add(tempDataTableInfo);
+                            _rootMetadataObjectList.Add(tempDataTableInfo);
                         }
                     }
                 }
             }
 
-            return _rootMetadataObjectleList.ToArray();
+            return _rootMetadataObjectList.ToArray();
         }
 
         /// <summary>
@@ -184,18 +184,18 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
         public IRootMetadataObject[] BuildInheritTree(IPersistentEntityInfo srcObject)
         {
             //find entity count equels this.entity's table
-            if (_rootMetadataObjectleList.Count > 0) { _rootMetadataObjectleList.Clear(); }
+            if (_rootMetadataObjectList.Count > 0) { _rootMetadataObjectList.Clear(); }
 
             List<IPersistentEntityInfo> persistentEntityList = new List<IPersistentEntityInfo>();
             _engine.VisitObjects((IRootMetadataObject obj, ref bool cancel) =>
             {
                 if (obj is IPersistentEntityInfo && obj != srcObject)
                 {
-                    IPersistentEntityInfo temPersistentEntityInfo = obj as IPersistentEntityInfo;
-                    if (!string.IsNullOrWhiteSpace(temPersistentEntityInfo.TableName) && temPersistentEntityInfo.TableName.Equals(srcObject.TableName)
-                        && (temPersistentEntityInfo.AllowSubUseMyTable || temPersistentEntityInfo.UseParentTable)) //use my the table
+                    IPersistentEntityInfo entityInfo = obj as IPersistentEntityInfo;
+                    if (!string.IsNullOrWhiteSpace(entityInfo.TableName) && entityInfo.TableName.Equals(srcObject.TableName)
+                        && (entityInfo.AllowSubUseMyTable || entityInfo.UseParentTable)) //use my the table
                     {
-                        persistentEntityList.Add((obj as IPersistentEntityInfo));
+                        persistentEntityList.Add(entityInfo);
                     }
                 }
             }, RootObjectType.Entity);
@@ -220,11 +220,11 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                 MergIndexes(tempDataTableInfo, result);
             }
 
-            //write the multientity_to_singletale column
-            result.Columns.Add(MultiEntityToSingleTaleColumn);
+            //write the multientity_to_singletable column
+            result.Columns.Add(MultiEntityToSingleTableColumn);
 
-            _rootMetadataObjectleList.Add(result);
-            return _rootMetadataObjectleList.ToArray();
+            _rootMetadataObjectList.Add(result);
+            return _rootMetadataObjectList.ToArray();
         }
 
         /// <summary>
@@ -339,12 +339,12 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
         /// <returns>布尔值</returns>
         public static bool CompareIndex(IIndexInfo srcIndex, IIndexInfo destIndex)
         {
-            bool infoConsistent1 = false;
+            bool infoConsistent = false;
             bool columnCountConsistent = false;
             bool columnConsistent = true;
 
             //index info
-            infoConsistent1 = srcIndex.IsClustered == destIndex.IsClustered && srcIndex.IsUniqued == destIndex.IsUniqued;
+            infoConsistent = srcIndex.IsClustered == destIndex.IsClustered && srcIndex.IsUniqued == destIndex.IsUniqued;
 
             //column consistent?
             columnCountConsistent = srcIndex.Columns.Count == destIndex.Columns.Count;
@@ -364,7 +364,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                 }
             }
 
-            return (infoConsistent1 && columnCountConsistent != false && columnConsistent);
+            return (infoConsistent && columnCountConsistent && columnConsistent);
         }
 
         /// <summary>
@@ -375,12 +375,12 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
         /// <returns>布尔值</returns>
         public static bool CompareForeignKey(IForeignKeyInfo srcForeignKey, IForeignKeyInfo destForeignKey)
         {
-            bool infoConsistent1 = false;
+            bool infoConsistent = false;
             bool columnCountConsistent = false;
             bool columnConsistent = true;
 
             //master table
-            infoConsistent1 = srcForeignKey.MasterTableName == destForeignKey.MasterTableName;
+            infoConsistent = srcForeignKey.MasterTableName == destForeignKey.MasterTableName;
 
             //column consistent?
             columnCountConsistent = srcForeignKey.Columns.Count == destForeignKey.Columns.Count;
@@ -406,7 +406,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                 }
             }
 
-            return (infoConsistent1 && columnCountConsistent != false && columnConsistent);
+            return (infoConsistent && columnCountConsistent && columnConsistent);
         }
 
         /// <summary>
@@ -486,7 +486,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
             _dataTableInfo = new DataTableInfo();
             _persistentEntityInfo = persistentEntityInfo;
 
-            TranslateBaseInfomation();
+            TranslateBaseInformation();
             TranslateColumns();
             TranslatePrimaryKey();
             TranslateForeignKeys();
@@ -503,7 +503,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
         /// <summary>
         /// 转转表的几个基本信息命名空间、名称、和别名
         /// </summary>
-        private void TranslateBaseInfomation()
+        private void TranslateBaseInformation()
         {
             _dataTableInfo.Namespace = TableNameSpace;
             _dataTableInfo.Name = TableName;
@@ -529,7 +529,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                     if (persistentProperty.DataType.BasicType == BasicDataType.Geography)
                     {
                         string columnName = GetColumnName(persistentProperty);
-                        VALRELIO.Runtime.Metadata.Model.Table.IDataColumnInfo column = GetDataColumnInfoWithExtData(columnName, persistentProperty);
+                        IDataColumnInfo column = GetDataColumnInfoWithExtData(columnName, persistentProperty);
                         _dataTableInfo.Columns.Add(column);
 
                         //make a seconde column for gtm only
@@ -540,7 +540,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                     else
                     {
                         string columnName = GetColumnName(persistentProperty);
-                        VALRELIO.Runtime.Metadata.Model.Table.IDataColumnInfo column = GetDataColumnInfoWithExtData(columnName, persistentProperty);
+                        IDataColumnInfo column = GetDataColumnInfoWithExtData(columnName, persistentProperty);
                         _dataTableInfo.Columns.Add(column);
                     }
                 }
@@ -554,9 +554,9 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
         /// <param name="persistentProperty">源属性</param>
         /// <param name="linkProperty">对应的连接属性</param>
         /// <returns>转换结果数据字段</returns>
-        private VALRELIO.Runtime.Metadata.Model.Table.IDataColumnInfo GetDataColumnInfoWithExtData(string columnName, IPersistentPropertyInfo persistentProperty, VALRELIO.Runtime.Metadata.Model.Entity.ILinkPropertyInfo linkProperty = null)
+        private IDataColumnInfo GetDataColumnInfoWithExtData(string columnName, IPersistentPropertyInfo persistentProperty, ILinkPropertyInfo linkProperty = null)
         {
-            VALRELIO.Runtime.Metadata.Model.Table.IDataColumnInfo column = new DataColumnInfo();
+            IDataColumnInfo column = new DataColumnInfo();
             column.Name = columnName;
             column.IsUserDefine = persistentProperty.IsUserDefine;
             column.Alias = persistentProperty.Alias;
@@ -593,10 +593,10 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                 _dataTableInfo.PrimaryKey.Description = _persistentEntityInfo.EntityKey.Description;
                 _dataTableInfo.PrimaryKey.ExtData.Assign(_persistentEntityInfo.EntityKey.ExtData);
 
-                SortedColumnInfo primaryCloumn = new SortedColumnInfo();
-                primaryCloumn.IsAsc = true;
-                primaryCloumn.ColumnName = columnName;
-                _dataTableInfo.PrimaryKey.Columns.Add(primaryCloumn);
+                SortedColumnInfo primaryColumn = new SortedColumnInfo();
+                primaryColumn.IsAsc = true;
+                primaryColumn.ColumnName = columnName;
+                _dataTableInfo.PrimaryKey.Columns.Add(primaryColumn);
 
                 MetadataObjectUtils.MergTableElement(_dataTableInfo.PrimaryKey, _persistentEntityInfo.Table);
 
@@ -636,20 +636,20 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                     //add to indexcollection in case of repaeted
                     if (!_dataTableInfo.Indexes.Contains(indexName))
                     {
-                        bool isEmpty = false;
-                        foreach (IIndexInfo talIndex in _dataTableInfo.Indexes.ToArray())
+                        bool hasColumnIndex = false;
+                        foreach (IIndexInfo tableIndex in _dataTableInfo.Indexes.ToArray())
                         {
-                            if (talIndex.Columns.Count == 0) { continue; }
+                            if (tableIndex.Columns.Count == 0) { continue; }
 
-                            if (talIndex.Columns.First().ColumnName == columnName)
+                            if (tableIndex.Columns.First().ColumnName == columnName)
                             {
                                 //the table already has an index on the column: keep it
-                                isEmpty = true;
+                                hasColumnIndex = true;
                                 break;
                             }
                         }
 
-                        if (!isEmpty)
+                        if (!hasColumnIndex)
                         {
                             _dataTableInfo.Indexes.Add(tempIndex);
                         }
@@ -666,7 +666,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
             if (string.IsNullOrWhiteSpace(_persistentEntityInfo.TableName) || null == _persistentEntityInfo.Table || null == _persistentEntityInfo.Table.Columns || _persistentEntityInfo.Table.Columns.Count == 0) { return; }
             try
             {
-                foreach (VALRELIO.Runtime.Metadata.Model.Table.IDataColumnInfo column in _persistentEntityInfo.Table.Columns.ToArray())
+                foreach (IDataColumnInfo column in _persistentEntityInfo.Table.Columns.ToArray())
                 {
                     if (column.ExtData.Count == 0)
                     {
@@ -774,11 +774,11 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                     if (string.IsNullOrWhiteSpace(extData)) { continue; }
 
                     bool isNotInMig = true;
-                    foreach (IIndexInfo temIndex in _dataTableInfo.Indexes)
+                    foreach (IIndexInfo tempIndex in _dataTableInfo.Indexes)
                     {
-                        if (!ValidateIndexInTact(temIndex)) { continue; }
+                        if (!ValidateIndexInTact(tempIndex)) { continue; }
 
-                        if (index.Name == temIndex.Name || CompareIndex(index, temIndex))
+                        if (index.Name == tempIndex.Name || CompareIndex(index, tempIndex))
                         {
                             isNotInMig = false;
                             break;
@@ -1008,7 +1008,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                 if (null != destinationKeyPropertyInfo)
                 {
                     string columnName = GetColumnName(linkPropertyInfo);
-                    VALRELIO.Runtime.Metadata.Model.Table.IDataColumnInfo column = GetDataColumnInfoWithExtData(columnName, destinationKeyPropertyInfo, linkPropertyInfo);
+                    IDataColumnInfo column = GetDataColumnInfoWithExtData(columnName, destinationKeyPropertyInfo, linkPropertyInfo);
 
                     _dataTableInfo.Columns.Add(column);
                 }
@@ -1041,15 +1041,15 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                 }
             }
 
-            if (!MetadataObjectUtils.IsExistDataColumn(destinationDataTableInfo as DataTableInfo, columnName))
+            if (!MetadataObjectUtils.IsExistDataColumn(destinationDataTableInfo, columnName))
             {
-                VALRELIO.Runtime.Metadata.Model.Table.IDataColumnInfo column = GetDataColumnInfoWithExtData(columnName, keyPropertyInfo, linkPropertyInfo.Relation.ColumnMappingProperty);
+                IDataColumnInfo column = GetDataColumnInfoWithExtData(columnName, keyPropertyInfo, linkPropertyInfo.Relation.ColumnMappingProperty);
 
                 destinationDataTableInfo.Columns.Add(column);
             }
 
             DestinationTableTranslateForeignKeys(linkPropertyInfo, destinationDataTableInfo);
-            _rootMetadataObjectleList.Add(destinationDataTableInfo);
+            _rootMetadataObjectList.Add(destinationDataTableInfo);
         }
 
         /// <summary>
@@ -1114,8 +1114,6 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
         private void DestinationTableTranslateForeignKeys(LinkPropertyInfo linkPropertyInfo, DataTableInfo destinationDataTableInfo)
         {
             if (null == linkPropertyInfo.Relation) { return; }
-
-            IRelationInfo rInfo = linkPropertyInfo.Relation;
 
             ForeignKeyInfo fkinfo = new ForeignKeyInfo();
             string fkName = string.Empty;
@@ -1567,11 +1565,11 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
             if (_engine.HasObject(fullName))
             {
                 var tbFullNames = (_engine as IMetadataDesigntimeEngine).GetFullNames(RootObjectType.Table);
-                var origiN = tbFullNames.Where(tbName => tbName.StartsWith(_persistentEntityInfo.Namespace)).ToArray();
+                var namespaceTbFullNames = tbFullNames.Where(tbName => tbName.StartsWith(_persistentEntityInfo.Namespace)).ToArray();
 
-                string[] WithOutNameSpace = origiN.Select(tbFullName => tbFullName.Remove(0, _persistentEntityInfo.Namespace.Length + 1)).ToArray();
+                string[] tbNames = namespaceTbFullNames.Select(tbFullName => tbFullName.Remove(0, _persistentEntityInfo.Namespace.Length + 1)).ToArray();
 
-                return ModelUtils.GetTbElementUniqueStr(WithOutNameSpace, result);
+                return ModelUtils.GetTbElementUniqueStr(tbNames, result);
             }
             else
                 return result;

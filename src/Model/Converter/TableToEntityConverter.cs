@@ -40,13 +40,13 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
         {
             _persistentEntityInfo = new PersistentEntityInfo();
             _dataTableInfo = dataTableInfo;
-            TranslateBaseInfomation();
+            TranslateBaseInformation();
             TranslateLinkProperties();
             TranslatePersistentProperties();
             TranslateEntityKey();
             return _persistentEntityInfo;
         }
-        private void TranslateBaseInfomation()
+        private void TranslateBaseInformation()
         {
             _persistentEntityInfo.Name = GetDestObjectName(_dataTableInfo.FullName).Split('.').Last(name => !string.IsNullOrEmpty(name));
             _persistentEntityInfo.IsUserDefine = _dataTableInfo.IsUserDefine;
@@ -88,7 +88,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                 property.Scale = dataColumn.Scale;
                 property.ColumnName = dataColumn.Name;
                 property.IsNullable = dataColumn.IsNullable;
-                if (IsCreateIndeByColumnName(dataColumn.Name))
+                if (IsCreateIndexByColumnName(dataColumn.Name))
                 {
                     property.CreateIndex = true;
                 }
@@ -102,7 +102,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
         /// </summary>
         /// <param name="colName"></param>
         /// <returns></returns>
-        private bool IsCreateIndeByColumnName(string colName)
+        private bool IsCreateIndexByColumnName(string colName)
         {
             var dataTableIndexes = _dataTableInfo.Indexes.ToArray();
             foreach (var index in dataTableIndexes)
@@ -123,8 +123,8 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
         {
             if (_dataTableInfo.PrimaryKey == null) throw new Exception(string.Format("元数据:{0} 的主键不存在!", _dataTableInfo.Name));
             _persistentEntityInfo.EntityKey = new EntityKeyInfo();
-            _persistentEntityInfo.EntityKey.Name = GetDestPropertyName(_dataTableInfo.PrimaryKey.Columns[0].ColumnName); ;
-            _persistentEntityInfo.EntityKey.PropertyName = GetDestPropertyName(_dataTableInfo.PrimaryKey.Columns[0].ColumnName); ;
+            _persistentEntityInfo.EntityKey.Name = GetDestPropertyName(_dataTableInfo.PrimaryKey.Columns[0].ColumnName);
+            _persistentEntityInfo.EntityKey.PropertyName = GetDestPropertyName(_dataTableInfo.PrimaryKey.Columns[0].ColumnName);
             _persistentEntityInfo.EntityKey.IsUserDefine = _dataTableInfo.PrimaryKey.IsUserDefine;
             _persistentEntityInfo.EntityKey.Alias = _dataTableInfo.PrimaryKey.Alias;
             _persistentEntityInfo.EntityKey.Description = _dataTableInfo.PrimaryKey.Description;
@@ -155,7 +155,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
 
         private void CreateLinkPropertyMany2One(ColumnMapInfo columnMapInfo, ForeignKeyInfo foreignKeyInfo)
         {
-            var RelationDestEntityName = GetRelationDestEntityFullName(foreignKeyInfo.MasterTableName);
+            var relationDestEntityName = GetRelationDestEntityFullName(foreignKeyInfo.MasterTableName);
             var dc =
             _dataTableInfo.Columns.Where(column => column.Name == columnMapInfo.ColumnName).FirstOrDefault();
 
@@ -163,7 +163,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
             rp.IsUserDefine = foreignKeyInfo.IsUserDefine;
             rp.Alias = foreignKeyInfo.Alias;
             rp.Description = foreignKeyInfo.Description;
-            rp.DataType = new VALRELIO.Runtime.Metadata.Model.DataType(BasicDataType.Object, RelationDestEntityName);
+            rp.DataType = new VALRELIO.Runtime.Metadata.Model.DataType(BasicDataType.Object, relationDestEntityName);
             int num = 0;
             foreach (var linkProperty in _persistentEntityInfo.GetAllLinkProperties())
             {
@@ -176,15 +176,15 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
 
             _persistentEntityInfo.Properties.Add(rp);
             _persistentEntityInfo.GetAllLinkProperties();
-            CreateRelationShip(RelationDestEntityName, rp, _persistentEntityInfo as PersistentEntityInfo);
+            CreateRelationShip(relationDestEntityName, rp, _persistentEntityInfo as PersistentEntityInfo);
 
 
         }
         private void CreateLinkPropertyOne2One(ColumnMapInfo columnMapInfo, ForeignKeyInfo foreignKeyInfo)
         {
-            var RelationDestEntityName = GetRelationDestEntityFullName(foreignKeyInfo.MasterTableName);
+            var relationDestEntityName = GetRelationDestEntityFullName(foreignKeyInfo.MasterTableName);
 
-            var importRelation = Engine.TryGetObject(RelationDestEntityName) as PersistentEntityInfo;
+            var importRelation = Engine.TryGetObject(relationDestEntityName) as PersistentEntityInfo;
             if (importRelation == null) return;
             var dc =
                 _dataTableInfo.Columns.Where(column => column.Name == columnMapInfo.ColumnName).FirstOrDefault();
@@ -193,13 +193,13 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
             rp.IsUserDefine = foreignKeyInfo.IsUserDefine;
             rp.Alias = foreignKeyInfo.Alias;
             rp.Description = foreignKeyInfo.Description;
-            rp.DataType = new VALRELIO.Runtime.Metadata.Model.DataType(BasicDataType.Object, RelationDestEntityName);
+            rp.DataType = new VALRELIO.Runtime.Metadata.Model.DataType(BasicDataType.Object, relationDestEntityName);
             int num = 0;
             foreach (var linkProperty in _persistentEntityInfo.GetAllLinkProperties())
             {
                 if (columnMapInfo.ColumnName.Equals(linkProperty.ColumnName)) num++;
             }
-            rp.RelationName = string.Format("{0}_{1}_Relation{2}", RelationDestEntityName, foreignKeyInfo.Name, num > 0 ? num.ToString() : string.Empty);
+            rp.RelationName = string.Format("{0}_{1}_Relation{2}", relationDestEntityName, foreignKeyInfo.Name, num > 0 ? num.ToString() : string.Empty);
             rp.Name = string.Format("{0}{1}", GetDestPropertyName(dc.Name), num);
             rp.ColumnName = dc.Name;
             rp.IsNullable = dc.IsNullable;
@@ -208,7 +208,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
             CreateRelationShip(_persistentEntityInfo.FullName, rp, importRelation);
         }
 
-        private void CreateRelationShip(string DestinationEntityName, LinkPropertyInfo linkPropertyInfo, PersistentEntityInfo relationEntityInfo)
+        private void CreateRelationShip(string destinationEntityName, LinkPropertyInfo linkPropertyInfo, PersistentEntityInfo relationEntityInfo)
         {
             var relationShip = new RelationInfo();
 
@@ -217,7 +217,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
             relationShip.Namespace = relationEntityInfo.Namespace;
             relationShip.SysVersion = relationEntityInfo.SysVersion;
             relationShip.SourceEntityName = relationEntityInfo.FullName;
-            relationShip.DestinationEntityName = DestinationEntityName;
+            relationShip.DestinationEntityName = destinationEntityName;
             relationShip.SourcePropertyName = linkPropertyInfo.Name;
             relationShip.IsBidirectional = false;
 
