@@ -19,7 +19,7 @@ namespace VALRELIO.Studio.Metadata.References
         private readonly ILog _logger = LogManager.GetLogger<DefaultRefactorCommand>();
 
         private IList<IRootMetadataObject> _refactRootObjects = new List<IRootMetadataObject>();
-        private IDictionary<MetadataDescription, RootMetadataWrapper[]> _influcenceMetadatas = new Dictionary<MetadataDescription, RootMetadataWrapper[]>();
+        private IDictionary<MetadataDescription, RootMetadataWrapper[]> _influenceMetadatas = new Dictionary<MetadataDescription, RootMetadataWrapper[]>();
 
         private IMetadataChange _change = null;
 
@@ -40,15 +40,15 @@ namespace VALRELIO.Studio.Metadata.References
             {
                 foreach (var item in metadatas)
                 {
-                    RootMetadataWrapper[] influces = this._refManager.SearchInflucences(item.MetadataFullName);
-                    this._influcenceMetadatas.Add(item, influces);
+                    RootMetadataWrapper[] influences = this._refManager.SearchInflucences(item.MetadataFullName);
+                    this._influenceMetadatas.Add(item, influences);
                 }
             }
         }
 
         public bool IsInflucenceChange()
         {
-            foreach (var item in this._influcenceMetadatas)
+            foreach (var item in this._influenceMetadatas)
             {
                 RootMetadataWrapper[] metadatas = item.Value.ToArray();
                 var pattern = item.Key;
@@ -107,7 +107,7 @@ namespace VALRELIO.Studio.Metadata.References
 
             }
 
-            foreach (var item in this._influcenceMetadatas)
+            foreach (var item in this._influenceMetadatas)
             {
                 RootMetadataWrapper[] metadatas = item.Value.ToArray();
 
@@ -137,7 +137,7 @@ namespace VALRELIO.Studio.Metadata.References
         {
             IList<IMetadataChange> changes = new List<IMetadataChange>();
 
-            foreach (var item in this._influcenceMetadatas)
+            foreach (var item in this._influenceMetadatas)
             {
                 RootMetadataWrapper[] metadatas = item.Value.ToArray();
                 var pattern = item.Key;

@@ -11,8 +11,8 @@ namespace VALRELIO.Studio.Metadata.References
         private IMetadataDesigntimeEngine _engine;
         private IRefNodeStorage _refStorage;
 
-        private Dictionary<string, IReferenceManager> _influcenceManagers = new Dictionary<string, IReferenceManager>();
-        private Dictionary<string, IReferenceManager> _refereceManages = new Dictionary<string, IReferenceManager>();
+        private Dictionary<string, IReferenceManager> _influenceManagers = new Dictionary<string, IReferenceManager>();
+        private Dictionary<string, IReferenceManager> _referenceManagers = new Dictionary<string, IReferenceManager>();
 
         public ReferenceManager(IMetadataDesigntimeEngine engine, IRefNodeStorage refStorage)
         {
@@ -26,8 +26,8 @@ namespace VALRELIO.Studio.Metadata.References
         {
             List<IReferenceManager> refManagers = new List<IReferenceManager>();
             refManagers.Add(this);
-            refManagers.AddRange(_refereceManages.Values);
-            refManagers.AddRange(_influcenceManagers.Values);
+            refManagers.AddRange(_referenceManagers.Values);
+            refManagers.AddRange(_influenceManagers.Values);
 
             foreach (IReferenceManager refManager in refManagers)
             {
@@ -44,7 +44,7 @@ namespace VALRELIO.Studio.Metadata.References
 
         public RootMetadataWrapper[] SearchInflucences(string metadataName)
         {
-            List<RootMetadataWrapper> influcences = new List<RootMetadataWrapper>();
+            List<RootMetadataWrapper> influences = new List<RootMetadataWrapper>();
 
             //search references from data cached in storage
             var refNodes = _refStorage.RefNodes;
@@ -54,37 +54,37 @@ namespace VALRELIO.Studio.Metadata.References
                 reference = refNode.GetReference(metadataName);
                 if (reference != null)
                 {
-                    influcences.Add(new RootMetadataWrapper(reference.Engine, refNode.MetadataName, refNode.ObjectType));
+                    influences.Add(new RootMetadataWrapper(reference.Engine, refNode.MetadataName, refNode.ObjectType));
                 }
             }
 
             //search references in influcence managers
-            foreach (var refManager in _influcenceManagers.Values)
+            foreach (var refManager in _influenceManagers.Values)
             {
-                influcences.AddRange(refManager.SearchInflucences(metadataName));
+                influences.AddRange(refManager.SearchInflucences(metadataName));
             }
 
-            return influcences.ToArray();
+            return influences.ToArray();
         }
 
         public void AddInflucence(string key, IReferenceManager refManager)
         {
-            _influcenceManagers[key] = refManager;
+            _influenceManagers[key] = refManager;
         }
 
         public void RemoveInflucence(string key)
         {
-            _influcenceManagers.Remove(key);
+            _influenceManagers.Remove(key);
         }
 
         public void AddRefereceManager(string key, IReferenceManager refManager)
         {
-            _refereceManages[key] = refManager;
+            _referenceManagers[key] = refManager;
         }
 
         public void RemoveRefereceManager(string key)
         {
-            _refereceManages.Remove(key);
+            _referenceManagers.Remove(key);
         }
     }
 }

@@ -21,7 +21,7 @@ namespace VALRELIO.Studio.Metadata.References
         {
             get
             {
-                return ((IMetadataEngine)this.Engine).TryGetObject(MetadataName);
+                return this.Engine.TryGetObject(MetadataName);
             }
         }
 

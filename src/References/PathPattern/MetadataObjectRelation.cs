@@ -31,7 +31,7 @@ namespace VALRELIO.Studio.Metadata.References.PathPattern
     public class RefMetadataPattern
     {
         private string _refMetadataPattern;
-        private IList<RefPropertyPattern> _refProperupyPatterns;
+        private IList<RefPropertyPattern> _refPropertyPatterns;
 
         public RefMetadataPattern(string refMetadataPattern)
         {
@@ -47,8 +47,8 @@ namespace VALRELIO.Studio.Metadata.References.PathPattern
 
         public IList<RefPropertyPattern> RefProperties
         {
-            get { return _refProperupyPatterns; }
-            private set { _refProperupyPatterns = value; }
+            get { return _refPropertyPatterns; }
+            private set { _refPropertyPatterns = value; }
         }
 
         public override string ToString()

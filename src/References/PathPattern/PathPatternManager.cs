@@ -48,7 +48,7 @@ namespace VALRELIO.Studio.Metadata.References.PathPattern
                 {
                     continue;
                 }
-                var refMetadataObject = GetMetadatObjRelation(objectType);
+                var refMetadataObject = GetMetadataObjectRelation(objectType);
 
                 foreach (XmlNode refObjectNode in objectNode.ChildNodes)
                 {
@@ -106,7 +106,7 @@ namespace VALRELIO.Studio.Metadata.References.PathPattern
             return refMetadata;
         }
 
-        private static MetadataObjectRelation GetMetadatObjRelation(RootObjectType srcType)
+        private static MetadataObjectRelation GetMetadataObjectRelation(RootObjectType srcType)
         {
             MetadataObjectRelation metadataRelation;
 

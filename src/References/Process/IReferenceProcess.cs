@@ -8,7 +8,7 @@ namespace VALRELIO.Studio.Metadata.References.Process
     {
         IReference[] BuildReferences(IRootMetadataObject metadata);
         bool HasInfluence(IRootMetadataObject metadata, RootMetadataWrapper reference, string refObjectPath, object oldValue, object newValue);
-        IMetadataChange CreateChange(IRootMetadataObject metadata, RootMetadataWrapper refence, string refObjectPath, object oldValue, object newValue);
+        IMetadataChange CreateChange(IRootMetadataObject metadata, RootMetadataWrapper reference, string refObjectPath, object oldValue, object newValue);
     }
     /// <summary>
     /// 执行变更后的预览

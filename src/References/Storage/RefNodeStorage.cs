@@ -29,7 +29,7 @@ namespace VALRELIO.Studio.Metadata.References.Storage
 
         private string _rootIndexPath;
 
-        private IMetadataStorage _metadatStorage;
+        private IMetadataStorage _metadataStorage;
 
         /// <summary>
         /// 元数据仓库是可维护的元数据存储，构造本对象需要使用元数据上下文
@@ -37,8 +37,8 @@ namespace VALRELIO.Studio.Metadata.References.Storage
         public RefNodeStorage(IMetadataDesigntimeEngine engine, string rootPath, IMetadataStorage metadataStorage)
         {
             _engine = engine;
-            _metadatStorage = metadataStorage;
-            _rootIndexPath = ReferenceStorageHelper.GetRefStorageFoder(rootPath); // 设计一个算法, 将rootPath转换成一个唯一ID, 然后按ID建文件夹.建一个xml文件,记录绝对路径和文件夹之间的映射关系.记完后, 将.ref文件报错到这个文件夹下面
+            _metadataStorage = metadataStorage;
+            _rootIndexPath = ReferenceStorageHelper.GetRefStorageFolder(rootPath); // 设计一个算法, 将rootPath转换成一个唯一ID, 然后按ID建文件夹.建一个xml文件,记录绝对路径和文件夹之间的映射关系.记完后, 将.ref文件报错到这个文件夹下面
 
             // 首先从磁盘加载引用树
             this.ReLoad();
@@ -83,7 +83,7 @@ namespace VALRELIO.Studio.Metadata.References.Storage
 
                 try
                 {
-                    IRootMetadataObject metadataObject = ((IMetadataEngine)_engine).TryGetObject(fileName);
+                    IRootMetadataObject metadataObject = _engine.TryGetObject(fileName);
                     IReference[] references = refProcess.BuildReferences(metadataObject);
                     refNode.References.Clear();
                     Array.ForEach(references, reference => refNode.References.Add(reference));
@@ -104,7 +104,7 @@ namespace VALRELIO.Studio.Metadata.References.Storage
         /// <param name="force">强制更新,设为true后将无视索引节点内的时间戳,强制重新构建索引节点</param>
         public void CheckRefNode(string metadataFullName, bool force = false)
         {
-            if (!_metadatStorage.HasObject(metadataFullName))
+            if (!_metadataStorage.HasObject(metadataFullName))
             {
                 //清除过期文件,如果文件不存在,移除索引
                 try
@@ -123,7 +123,7 @@ namespace VALRELIO.Studio.Metadata.References.Storage
             }
             else
             {
-                MetadataStorageInfo file = _metadatStorage.GetStorageInfo(metadataFullName);
+                MetadataStorageInfo file = _metadataStorage.GetStorageInfo(metadataFullName);
                 CheckRefContainer(file, force);
             }
         }
@@ -157,15 +157,10 @@ namespace VALRELIO.Studio.Metadata.References.Storage
             }
 
 
-            // 声明对象
-            MetadataStorageInfo file;
-
-
             //创建文件根索引对象的引用关系
-            MetadataStorageInfo[] files = _metadatStorage.StorageInfo;
-            foreach (var item in files)
+            MetadataStorageInfo[] files = _metadataStorage.StorageInfo;
+            foreach (var file in files)
             {
-                file = item; 
                 CheckRefContainer(file, force);
             }
 
@@ -175,7 +170,7 @@ namespace VALRELIO.Studio.Metadata.References.Storage
 
         private void RemoveInvalidRefFiles()
         {
-            MetadataStorageInfo[] files = _metadatStorage.StorageInfo;
+            MetadataStorageInfo[] files = _metadataStorage.StorageInfo;
             HashSet<string> set = new HashSet<string>();
             if (files != null) 
             {
@@ -220,13 +215,13 @@ namespace VALRELIO.Studio.Metadata.References.Storage
                 return;
             }
 
-            Array.ForEach(System.IO.Directory.GetFiles(path, "*.ref"), fullPath =>
+            Array.ForEach(Directory.GetFiles(path, "*.ref"), fullPath =>
                 {
                     LoadRefFileToDict(fullPath);
                 });
 
             //寻找下级目录
-            Array.ForEach(System.IO.Directory.GetDirectories(path), dir => ListAllFiles(dir)); 
+            Array.ForEach(Directory.GetDirectories(path), dir => ListAllFiles(dir)); 
         }
 
         private void LoadRefFileToDict(string fullPath)

@@ -8,7 +8,7 @@ namespace VALRELIO.Studio.Metadata.References.Storage
     internal class ReferenceStorageHelper
     {
         #region member
-        private static string _IndexRootPath;
+        private static string _indexRootPath;
         #endregion
 
         #region constructor
@@ -16,21 +16,21 @@ namespace VALRELIO.Studio.Metadata.References.Storage
         {
             // 索引根目录放在本机的应用数据目录下
             string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            _IndexRootPath = Path.Combine(appDataPath, "Braletor", "T6", "Studio", "Indexs");
+            _indexRootPath = Path.Combine(appDataPath, "Braletor", "T6", "Studio", "Indexs");
         }
         #endregion
 
         #region method
-        public static string GetRefStorageFoder(string metadataRootFolder)
+        public static string GetRefStorageFolder(string metadataRootFolder)
         {
-            if (!Directory.Exists(_IndexRootPath))
+            if (!Directory.Exists(_indexRootPath))
             {
-                Directory.CreateDirectory(_IndexRootPath);
+                Directory.CreateDirectory(_indexRootPath);
             }
 
-            string indexFile = Path.Combine(_IndexRootPath, "all.index");
-            string foldername = GetFolderName(indexFile, metadataRootFolder);
-            string result = Path.Combine(_IndexRootPath, foldername);
+            string indexFile = Path.Combine(_indexRootPath, "all.index");
+            string folderName = GetFolderName(indexFile, metadataRootFolder);
+            string result = Path.Combine(_indexRootPath, folderName);
             if (!Directory.Exists(result)) 
             {
                 Directory.CreateDirectory(result);
@@ -44,7 +44,7 @@ namespace VALRELIO.Studio.Metadata.References.Storage
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
 
-            string foldername;
+            string folderName;
 
             // 先根据本机Indexs目录下的all.index拿到本机对应的文件夹, 然后再让xml的document对象关联it
             // 通过映射, 找到当前路径所应该对应的文件名.  
@@ -78,7 +78,7 @@ namespace VALRELIO.Studio.Metadata.References.Storage
                         doc.AppendChild(rootNode);
                     }
 
-                    foldername = CreateMappingElement(folderPath, doc, rootNode);
+                    folderName = CreateMappingElement(folderPath, doc, rootNode);
                 }
                 else 
                 {
@@ -88,18 +88,18 @@ namespace VALRELIO.Studio.Metadata.References.Storage
                     RemoveOldFolders(rootNode);
                     doc.RemoveChild(rootNode);
                     rootNode = CreateRootElement(folderPath, doc);
-                    foldername = CreateMappingElement(folderPath, doc, rootNode);
+                    folderName = CreateMappingElement(folderPath, doc, rootNode);
                 }
             }
             else
             {
                 // 创建根节点
                 rootNode = CreateRootElement(folderPath, doc);
-                foldername = CreateMappingElement(folderPath, doc, rootNode);
+                folderName = CreateMappingElement(folderPath, doc, rootNode);
             }
 
             doc.Save(indexFile);
-            return foldername;
+            return folderName;
         }
 
         private static XmlNode CreateRootElement(string folderPath, XmlDocument doc)
@@ -124,7 +124,7 @@ namespace VALRELIO.Studio.Metadata.References.Storage
                 string folderName = mappingNode.Attributes["folderName"].Value;
                 try
                 {
-                    string folderToDelete = Path.Combine(_IndexRootPath, folderName);
+                    string folderToDelete = Path.Combine(_indexRootPath, folderName);
                     if (Directory.Exists(folderToDelete))
                     {
                         Directory.Delete(folderToDelete, true);
@@ -143,10 +143,10 @@ namespace VALRELIO.Studio.Metadata.References.Storage
             attribute.Value = folderPath;
             node.Attributes.Append(attribute);
             attribute = doc.CreateAttribute("folderName");
-            string foldername = attribute.Value = Guid.NewGuid().ToString();
+            string folderName = attribute.Value = Guid.NewGuid().ToString();
             node.Attributes.Append(attribute);
             rootNode.AppendChild(node);
-            return foldername;
+            return folderName;
         }
         #endregion
     }

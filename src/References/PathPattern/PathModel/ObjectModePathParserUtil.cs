@@ -11,21 +11,21 @@ namespace VALRELIO.Studio.Metadata.References.PathPattern.PathModel {
             }
 
             suffixPattern = pathPattern;
-            string[] path = objectPath.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-            string[] pathes = pathPattern.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-            if (path.Length>pathes.Length) {
+            string[] paths = objectPath.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] patterns = pathPattern.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            if (paths.Length>patterns.Length) {
                 return false;
             }
 
-            for (int i = 0; i < path.Length; i++) {
-                if (!Match(path[i], pathes[i])) {
+            for (int i = 0; i < paths.Length; i++) {
+                if (!Match(paths[i], patterns[i])) {
                     return false;
                 }
             }
 
             suffixPattern = "";
-            for (int i = path.Length; i < pathes.Length; i++) {
-                suffixPattern = VALRELIO.Runtime.Metadata.Model.MetadataPath.Combine(suffixPattern, pathes[i]);
+            for (int i = paths.Length; i < patterns.Length; i++) {
+                suffixPattern = VALRELIO.Runtime.Metadata.Model.MetadataPath.Combine(suffixPattern, patterns[i]);
             }
             
             return true;
@@ -40,14 +40,14 @@ namespace VALRELIO.Studio.Metadata.References.PathPattern.PathModel {
                 return false;
             }
 
-            var pathes = objectPath.Trim(new char[] { '/' }).Split(new char[] { '/' });
+            var paths = objectPath.Trim(new char[] { '/' }).Split(new char[] { '/' });
 			var patterns = pathPattern.Trim(new char[] { '/' }).Split(new char[] { '/' });
-            if (pathes.Length != patterns.Length) {
+            if (paths.Length != patterns.Length) {
                 return false;
             }
 
-            for (int i = 0; i < pathes.Length; i++) {
-                var path = pathes[i];
+            for (int i = 0; i < paths.Length; i++) {
+                var path = paths[i];
                 var pattern = patterns[i];
 
                 if (String.Equals(path, pattern, StringComparison.OrdinalIgnoreCase)) {
@@ -65,12 +65,12 @@ namespace VALRELIO.Studio.Metadata.References.PathPattern.PathModel {
                 var lastBracketIndex = pattern.IndexOf(']');
                 if (lastBracketIndex - patternNameIndex < 0) return false;
 
-                var p = pattern.Substring(patternNameIndex, lastBracketIndex - patternNameIndex).Trim(new char[] { '[', ']' });
-                if (!String.IsNullOrEmpty(p)) {
+                var patternKey = pattern.Substring(patternNameIndex, lastBracketIndex - patternNameIndex).Trim(new char[] { '[', ']' });
+                if (!String.IsNullOrEmpty(patternKey)) {
                     var pathBracketIndex = path.IndexOf(']');
                     if (pathBracketIndex < pathNameIndex) return false;
-                    var pp = path.Substring(pathNameIndex, pathBracketIndex - pathNameIndex).Trim(new char[] { '[', ']' });
-                    if (p != pp) return false;
+                    var pathKey = path.Substring(pathNameIndex, pathBracketIndex - pathNameIndex).Trim(new char[] { '[', ']' });
+                    if (patternKey != pathKey) return false;
                 }
             }
 
@@ -93,18 +93,18 @@ namespace VALRELIO.Studio.Metadata.References.PathPattern.PathModel {
             }
 
             var lastBracketIndex = pathUnit.LastIndexOf(']');
-            var plastBracketIndex = patternUnit.LastIndexOf(']');
-            if (lastBracketIndex==-1 || plastBracketIndex==-1) {
+            var patternLastBracketIndex = patternUnit.LastIndexOf(']');
+            if (lastBracketIndex==-1 || patternLastBracketIndex==-1) {
                 return false;
             }
 
-            var leftp = pathUnit.Substring(pathNameIndex).Trim(new char[]{'"','[',']',' '});
-            var rightp = patternUnit.Substring(pathNameIndex).Trim(new char[] { '"', '[', ']', ' ' });
-            if (String.IsNullOrEmpty(rightp)) {
+            var pathKey = pathUnit.Substring(pathNameIndex).Trim(new char[]{'"','[',']',' '});
+            var patternKey = patternUnit.Substring(pathNameIndex).Trim(new char[] { '"', '[', ']', ' ' });
+            if (String.IsNullOrEmpty(patternKey)) {
                 return true;
             }
 
-            if (String.Equals(leftp, rightp, StringComparison.OrdinalIgnoreCase)) {
+            if (String.Equals(pathKey, patternKey, StringComparison.OrdinalIgnoreCase)) {
                 return true;
             }
             

@@ -8,7 +8,7 @@ namespace VALRELIO.Studio.Metadata.References.PathPattern.PathModel
     public abstract class PathUnitBase
     {
         private object _model;
-        private string _modelKey;
+        private string _memberName;
 
         private bool _isCollection;
 
@@ -30,8 +30,8 @@ namespace VALRELIO.Studio.Metadata.References.PathPattern.PathModel
 
         public string MemberName
         {
-            get { return _modelKey; }
-            private set { _modelKey = value; }
+            get { return _memberName; }
+            private set { _memberName = value; }
         }
 
         public string ObjectPath

@@ -18,7 +18,7 @@ namespace VALRELIO.Studio.Metadata.References.Process.Change {
             _newValue = newValue;
         }
 
-        bool _hasExute=false;
+        bool _hasExecuted=false;
 
         public override bool CanChange {
             get {
@@ -28,17 +28,17 @@ namespace VALRELIO.Studio.Metadata.References.Process.Change {
 
         public override bool CanRedo {
             get {
-                return _hasExute;
+                return _hasExecuted;
             }
         }
 
         public override void Redo() {
-            _hasExute = false;
+            _hasExecuted = false;
             base.Redo();
         }
 
         public override void Excute() {
-            _hasExute = true;
+            _hasExecuted = true;
 
             _oldValue = ReflectHelper.GetPropertyValue(_obj, _propertyName);
             ReflectHelper.SetPropertyValue(_obj, _propertyName, _newValue);

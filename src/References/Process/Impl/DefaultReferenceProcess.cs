@@ -29,7 +29,7 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl {
         protected virtual IReference[] DoBuildReference(IRootMetadataObject metadata) {
             var references = new HashSet<IReference>();
             var pattern = PathPatternManager.GetRefPatterns(metadata.ObjectType);
-            if (pattern == null) return new IReference[0];
+            if (pattern == null) return EmptyReferences;
             var pathPatterns = pattern.RefMetadatas.Keys.ToArray();
             foreach (var pathPattern in pathPatterns) {
                 var pathForRefMetadatas = ObjectModePathParserUtil.Parse(null, metadata, pathPattern);
@@ -98,19 +98,19 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl {
                     /*找到Set位置，应用变动*/
                     refObjs.Clear();
                     sameReferenceObject = sameReferenceObjectPath;
-                    var sourObjPath = refPropPattern.SrcPropPattern;
+                    var srcObjPath = refPropPattern.SrcPropPattern;
                     var refPath = sameReferenceObject.ObjectPath;
                     while (sameReferenceObject != null && !refObjs.Contains(refPath)) {
                         refObjs.Add(refPath);
 
                         /*检测是否包含源属性*/
                         string suffix;
-                        if (ObjectModePathParserUtil.IsPrefixMatch(refPath, sourObjPath, out suffix)) {
+                        if (ObjectModePathParserUtil.IsPrefixMatch(refPath, srcObjPath, out suffix)) {
                             /*找到匹配的属性值*/
                             var matchPathInfos = ObjectModePathParserUtil.Parse(sameReferenceObject, sameReferenceObject.Model, suffix);
                             foreach (var matchPathInfo in matchPathInfos) {
                                 if (!Object.Equals(matchPathInfo.Model, oldValue)) continue;
-                                changes.Add(new ReflectPropertyChange(new MetadataChangeDescription(metadata, sourObjPath, oldValue, newValue), matchPathInfo.Parent.Model, matchPathInfo.MemberName, newValue));
+                                changes.Add(new ReflectPropertyChange(new MetadataChangeDescription(metadata, srcObjPath, oldValue, newValue), matchPathInfo.Parent.Model, matchPathInfo.MemberName, newValue));
 
                                 if (justOne) {
                                     return changes;
@@ -133,19 +133,19 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl {
                 var refMetadataName = pathForRefMetadata.Model as string;
                 if (String.IsNullOrEmpty(refMetadataName)) continue;
 
-                bool hasPost = false;
+                bool hasSuffix = false;
                 if (!String.IsNullOrEmpty(refMetadataName) && pathForRefMetadata.Parent != null && (pathForRefMetadata.Parent.Model is DataType) && ((DataType)pathForRefMetadata.Parent.Model).BasicType == BasicDataType.Metadata) {
-                    var postIndex = refMetadataName.IndexOf('#');
-                    if (postIndex != -1) {
-                        refMetadataName = refMetadataName.Remove(postIndex);
-                        hasPost = true;
+                    var suffixIndex = refMetadataName.IndexOf('#');
+                    if (suffixIndex != -1) {
+                        refMetadataName = refMetadataName.Remove(suffixIndex);
+                        hasSuffix = true;
                     }
                 }
 
                 if (!String.Equals(refMetadataName, oldRefMetadataFullName, StringComparison.OrdinalIgnoreCase)) continue;
                 if (String.Equals(metadata.FullName, referenceFullName, StringComparison.OrdinalIgnoreCase) && String.Equals(pathForRefMetadata.ObjectPath, FullNamePath, StringComparison.OrdinalIgnoreCase)) continue;
                 var newValue = newRefMetadataFullName;
-                if (hasPost) {
+                if (hasSuffix) {
                     newValue = newRefMetadataFullName + ((string)pathForRefMetadata.Model).Substring(refMetadataName.Length);
                 }
                 changes.Add(new ReflectPropertyChange(new MetadataChangeDescription(metadata, pathForRefMetadata.ObjectPath, oldRefMetadataFullName, newValue), pathForRefMetadata.Parent.Model, pathForRefMetadata.MemberName, newValue));

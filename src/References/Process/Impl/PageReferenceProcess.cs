@@ -26,7 +26,7 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl
             return newRefs.ToArray();
         }
 
-        protected override System.Collections.Generic.IList<IMetadataChange> InnerCreateChanges(IRootMetadataObject metadata, RootMetadataWrapper reference, string refObjectPath, object oldValue, object newValue, bool justOne)
+        protected override IList<IMetadataChange> InnerCreateChanges(IRootMetadataObject metadata, RootMetadataWrapper reference, string refObjectPath, object oldValue, object newValue, bool justOne)
         {
             var changes = base.InnerCreateChanges(metadata, reference, refObjectPath, oldValue, newValue, justOne);
             var pageInfo = metadata as IPageInfo;
@@ -74,8 +74,8 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl
                     {
                         return true;
                     }
-                    IDataItem fDI = field.DataItem;
-                    if (fDI != null && !items.Contains(fDI) && AddDataContextChange(pageInfo, oldValue, newValue, new IDataItem[] { fDI }, allChanges, justOne, visited))
+                    IDataItem fieldItem = field.DataItem;
+                    if (fieldItem != null && !items.Contains(fieldItem) && AddDataContextChange(pageInfo, oldValue, newValue, new IDataItem[] { fieldItem }, allChanges, justOne, visited))
                     {
                         return true;
                     }
@@ -97,8 +97,7 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl
                         if (index != -1)
                         {
                             dtFullName = dtFullName.Remove(index);
-                            var val = newValue as string;
-                            newValue = val + dt.FullTypeName.Substring(index);
+                            newValue = (newValue as string) + dt.FullTypeName.Substring(index);
                         }
                     }
                     if (string.Equals(dtFullName, oldValue, StringComparison.OrdinalIgnoreCase))
@@ -135,17 +134,17 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl
                 {
                     AddDataTypeToReference(field.DataType, list);
 
-                    IDataItem fDI = field.DataItem;
-                    if (fDI != null && !items.Contains(fDI))
+                    IDataItem fieldItem = field.DataItem;
+                    if (fieldItem != null && !items.Contains(fieldItem))
                     {
-                        AddDataContextReference(list, new IDataItem[] { fDI }, visited);
+                        AddDataContextReference(list, new IDataItem[] { fieldItem }, visited);
                     }
                 }
             }
         }
 
 
-        private void AddDataTypeToReference(DataType dt, IList<Model.IReference> refrences)
+        private void AddDataTypeToReference(DataType dt, IList<Model.IReference> references)
         {
             if (IsComplexType(dt))
             {
@@ -161,10 +160,10 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl
                         }
                     }
 
-                    Model.Reference newRef = new VALRELIO.Studio.Metadata.References.Model.Reference(dtFullName);
-                    if (!refrences.Contains(newRef))
+                    Model.Reference newRef = new Model.Reference(dtFullName);
+                    if (!references.Contains(newRef))
                     {
-                        refrences.Add(newRef);
+                        references.Add(newRef);
                     }
                 }
             }

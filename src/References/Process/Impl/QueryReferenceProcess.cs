@@ -27,7 +27,7 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl
             return newRefs.ToArray();
         }
 
-        protected override System.Collections.Generic.IList<IMetadataChange> InnerCreateChanges(IRootMetadataObject metadata, RootMetadataWrapper reference, string refObjectPath, object oldValue, object newValue, bool justOne)
+        protected override IList<IMetadataChange> InnerCreateChanges(IRootMetadataObject metadata, RootMetadataWrapper reference, string refObjectPath, object oldValue, object newValue, bool justOne)
         {
             var changes = base.InnerCreateChanges(metadata, reference, refObjectPath, oldValue, newValue, justOne);
             var queryInfo = metadata as IQueryEntityInfo;
@@ -96,14 +96,14 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl
             }
         }
 
-        private void AddToReference(string fullName, IList<Model.IReference> refrences)
+        private void AddToReference(string fullName, IList<Model.IReference> references)
         {
             if (!string.IsNullOrEmpty(fullName))
             {
-                Model.Reference newRef = new VALRELIO.Studio.Metadata.References.Model.Reference(fullName);
-                if (!refrences.Contains(newRef))
+                Model.Reference newRef = new Model.Reference(fullName);
+                if (!references.Contains(newRef))
                 {
-                    refrences.Add(newRef);
+                    references.Add(newRef);
                 }
             }
         }

@@ -20,7 +20,7 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl
 
             if (metadata.ObjectType == RootObjectType.DataTableMetadata)
             {
-                Model.IReference tableReference = new VALRELIO.Studio.Metadata.References.Model.Reference(metadata.FullName);
+                Model.IReference tableReference = new Model.Reference(metadata.FullName);
                 if (!newRefs.Contains(tableReference))
                 {
                     newRefs.Add(tableReference);
@@ -29,7 +29,7 @@ namespace VALRELIO.Studio.Metadata.References.Process.Impl
             return newRefs.ToArray();
         }
 
-        protected override System.Collections.Generic.IList<IMetadataChange> InnerCreateChanges(IRootMetadataObject metadata, RootMetadataWrapper reference, string refObjectPath, object oldValue, object newValue, bool justOne)
+        protected override IList<IMetadataChange> InnerCreateChanges(IRootMetadataObject metadata, RootMetadataWrapper reference, string refObjectPath, object oldValue, object newValue, bool justOne)
         {
             var changes = base.InnerCreateChanges(metadata, reference, refObjectPath, oldValue, newValue, justOne);
             if (newValue != null && string.Equals(refObjectPath, FullNamePath, StringComparison.OrdinalIgnoreCase) && string.Equals(metadata.FullName, reference.MetadataName, StringComparison.OrdinalIgnoreCase))
