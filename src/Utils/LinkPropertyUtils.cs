@@ -42,8 +42,8 @@ namespace VALRELIO.Studio.Metadata.Utils
             { 
                 //Override属性
                 List<ILinkPropertyInfo> lstPropertiesNeedOverride = GetLinkPropertiesNeedOverride(entity.ParentEntity);
-                List<ILinkPropertyInfo> NewpropertiesNeedOverride = GetLinkPropertiesHaventOverride(entity, lstPropertiesNeedOverride);
-                list.AddRange(NewpropertiesNeedOverride);
+                List<ILinkPropertyInfo> newPropertiesNeedOverride = GetLinkPropertiesHaventOverride(entity, lstPropertiesNeedOverride);
+                list.AddRange(newPropertiesNeedOverride);
             }
             return list;
         }
@@ -53,8 +53,8 @@ namespace VALRELIO.Studio.Metadata.Utils
             if (entity.ParentEntity == null)
                 return false;
             List<ILinkPropertyInfo> lstPropertiesNeedOverride = GetLinkPropertiesNeedOverride(entity.ParentEntity);
-            List<ILinkPropertyInfo> NewpropertiesNeedOverride = GetLinkPropertiesHaventOverride(entity, lstPropertiesNeedOverride);
-            return NewpropertiesNeedOverride.Count>0;
+            List<ILinkPropertyInfo> newPropertiesNeedOverride = GetLinkPropertiesHaventOverride(entity, lstPropertiesNeedOverride);
+            return newPropertiesNeedOverride.Count>0;
         }
   
 
@@ -64,8 +64,8 @@ namespace VALRELIO.Studio.Metadata.Utils
                 return new ILinkPropertyInfo[0];
             List<ILinkPropertyInfo> returnList=new List<ILinkPropertyInfo>();
             List<ILinkPropertyInfo> lstPropertiesNeedOverride = GetLinkPropertiesNeedOverride(entity.ParentEntity);
-            List<ILinkPropertyInfo> NewpropertiesNeedOverride = GetLinkPropertiesHaventOverride(entity, lstPropertiesNeedOverride);
-            foreach(var prop in NewpropertiesNeedOverride)
+            List<ILinkPropertyInfo> newPropertiesNeedOverride = GetLinkPropertiesHaventOverride(entity, lstPropertiesNeedOverride);
+            foreach(var prop in newPropertiesNeedOverride)
             {
                 var rtn = AddLinkProperty(entity, prop, engine);               
                 returnList.Add(rtn);
@@ -90,8 +90,7 @@ namespace VALRELIO.Studio.Metadata.Utils
                 return null;
             if (entity.Properties.ContainsKey(linkPropertyName))
             {
-                ILinkPropertyInfo result = entity.Properties[linkPropertyName] as ILinkPropertyInfo;
-                return result;
+                return entity.Properties[linkPropertyName] as ILinkPropertyInfo;
             }
             else if (entity.ParentEntity != null)
             {
@@ -100,14 +99,14 @@ namespace VALRELIO.Studio.Metadata.Utils
             else return null;
         }
 
-        private static VALRELIO.Runtime.Metadata.Model.Entity.IRelationInfo GetRelation(IMetadataDesigntimeEngine engine, string entityName, string propertyName)
+        private static IRelationInfo GetRelation(IMetadataDesigntimeEngine engine, string entityName, string propertyName)
         {
             string[] fullnames = engine.GetFullNames(Runtime.Metadata.Model.RootObjectType.Relation);
             foreach (string fullname in fullnames)
             {
                 try
                 {
-                    VALRELIO.Runtime.Metadata.Model.Entity.IRelationInfo relation = engine.TryGetObject<Runtime.Metadata.Model.Entity.IRelationInfo>(fullname);
+                    IRelationInfo relation = engine.TryGetObject<IRelationInfo>(fullname);
                     if ((string.Compare(relation.SourceEntityName, entityName) == 0 && string.Compare(relation.SourcePropertyName, propertyName) == 0)
                         || (string.Compare(relation.DestinationEntityName, entityName) == 0 && string.Compare(relation.DestinationPropertyName, propertyName) == 0))
                         return relation;
@@ -120,10 +119,10 @@ namespace VALRELIO.Studio.Metadata.Utils
         private static ILinkPropertyInfo AddLinkProperty(IPersistentEntityInfo entity, ILinkPropertyInfo refProperty, IMetadataDesigntimeEngine engine)
         {
             bool isSource = refProperty.IsSource;
-            Runtime.Metadata.Model.Entity.IRelationInfo relation = refProperty.Relation;
-            VALRELIO.Runtime.Metadata.Model.Entity.ILinkPropertyInfo info = new Runtime.Metadata.Model.Entity.LinkPropertyInfo();
+            IRelationInfo relation = refProperty.Relation;
+            ILinkPropertyInfo info = new LinkPropertyInfo();
             info.Name= refProperty.Name;
-            info.DataType= refProperty.DataType.Clone() as Runtime.Metadata.Model.Entity.DataType;
+            info.DataType= refProperty.DataType.Clone() as DataType;
             info.IsNullable=refProperty.IsNullable;
             info.ColumnName=refProperty.ColumnName;
             info.Alias.Assign(refProperty.Alias);
@@ -135,7 +134,7 @@ namespace VALRELIO.Studio.Metadata.Utils
             var vrelation = GetRelation(engine, entity.FullName, info.Name);
             if (vrelation == null)
             {
-                vrelation = new Runtime.Metadata.Model.Entity.RelationInfo();
+                vrelation = new RelationInfo();
                 vrelation.Namespace = entity.Namespace;
                 vrelation.Name = "R_"+IDUtils.GetShortUniqueID();
                 vrelation.SysVersion = entity.SysVersion;

@@ -17,7 +17,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
         internal const string DATATABLE_UNIQUEINDEX = "UK_";
         IDataTableInfo _dataTableInfo = null;
         IPersistentEntityInfo _persistentEntityInfo = null;
-        List<IRootMetadataObject> _rootMetadataObject = null;
+        List<IRootMetadataObject> _rootMetadataObjectList = null;
 
         protected override RootObjectType GetSrcObjectType()
         {
@@ -31,9 +31,9 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
 
         protected override IRootMetadataObject[] ConvertObject(IRootMetadataObject srcObject)
         {
-            _rootMetadataObject = new List<IRootMetadataObject>();
-            _rootMetadataObject.Add(Build(srcObject as DataTableInfo));
-            return _rootMetadataObject.ToArray();
+            _rootMetadataObjectList = new List<IRootMetadataObject>();
+            _rootMetadataObjectList.Add(Build(srcObject as DataTableInfo));
+            return _rootMetadataObjectList.ToArray();
         }
 
         private IPersistentEntityInfo Build(DataTableInfo dataTableInfo)
@@ -232,7 +232,7 @@ namespace VALRELIO.Studio.Metadata.Model.Converter
                 relationShip.RelationType = RelationType.Aggregation;
             }
 
-            _rootMetadataObject.Add(relationShip);
+            _rootMetadataObjectList.Add(relationShip);
         }
         protected override string GetDestObjectName(string srcObjectName)
         {
